@@ -22,15 +22,15 @@ public enum TailStyle { cat, straight, curl, bushy, stub, plume, pompom }
 public enum EarStyle { cat, upright, floppy, button, bat }
 
 /// <summary>
-/// Cat breeds come first, then dogs; mutt closes the cat group.
+/// Cat breeds come first, then dogs; mutt opens the dog group.
 /// </summary>
 public enum Breed
 {
     // cats
     domestic, maineCoon, ragdoll, persian, exotic, devonRex, abyssinian,
-    british, siberian, americanShorthair, russianBlue, scottishFold, siamese, sphynx, bengal, mutt,
+    british, siberian, americanShorthair, russianBlue, scottishFold, siamese, sphynx, bengal,
     // dogs
-    frenchBulldog, labrador, golden, germanShepherd, dachshund, poodle, beagle,
+    mutt, frenchBulldog, labrador, golden, germanShepherd, dachshund, poodle, beagle,
     rottweiler, pointer, bulldog, corgi, husky, shiba, pug,
 }
 public enum WhiteMarks { none, chest, socks, tuxedo, lots }
@@ -61,16 +61,3 @@ public enum CGInterpolationQuality { @default, none, low, medium, high }
 public enum CGLineCap { butt, round, square }
 public enum CGLineJoin { miter, round, bevel }
 public enum CGPathFillRule { winding, evenOdd }
-
-/// <summary>Key-value store the pet reads preferences from (UserDefaults stand-in).</summary>
-public interface IPrefsStore
-{
-    /// <summary>
-    /// Returns null when the key has no stored value.
-    /// </summary>
-    string? get(string key);
-    /// <summary>
-    /// Values are stored as strings; callers convert them.
-    /// </summary>
-    void set(string key, string value);
-}

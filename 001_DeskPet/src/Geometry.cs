@@ -1,8 +1,10 @@
 namespace DeskPet;
 
 /// <summary>楕円ボディ（角度付き）。輪郭パスも返す。</summary>
-public readonly record struct Ellipse(CGPoint c, double rx, double ry, double angle = 0)
+public record struct Ellipse(CGPoint c, double rx, double ry, double angle = 0)
 {
+    public CGPoint c = c;
+
     /// <summary>
     /// u and v are unit-circle coordinates scaled by the radii, then rotated by angle around c; (1,
     /// 0) is the end of the x radius.
@@ -97,7 +99,7 @@ public static class CatGeometry
 }
 
 /// <summary>しっぽ（ベジェ）。</summary>
-public readonly record struct Tail(CGPoint start, CGPoint c1, CGPoint c2, CGPoint end, double width)
+public record struct Tail(CGPoint start, CGPoint c1, CGPoint c2, CGPoint end, double width)
 {
     public CGPoint point(double t)
     {

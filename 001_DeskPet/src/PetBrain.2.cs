@@ -16,7 +16,7 @@ public sealed partial class PetBrain
         if (this.step == null) nextStep();
         switch (phys)
         {
-            case Phys.normal when step != null:
+            case Phys.grounded when step != null:
                 // Hang-family steps set drawOffset themselves every frame, so settling must not
                 // fight them.
                 if (drawOffset != CGVector.zero && !isHangStep(step!))
@@ -180,8 +180,8 @@ public sealed partial class PetBrain
                             // The stretch ramps up over 0.6 s starting at 0.35 and eases back over
                             // the last 0.5 s before 2.85; it holds at 1 in between.
                             gagPhase = G.min(1, (b - 0.35) / 0.6) * (1 - G.max(0, (b - 2.35) / 0.5));
-                            if (b > 1.05 && b < 2.15) overrideExpr(CatExpression.yawn, sticky: .05);
-                            else if (b > 0.6) overrideExpr(CatExpression.closed, sticky: .05);
+                            if (b > 1.05 && b < 2.15) overrideExpr(CatExpression.yawn, d: .05);
+                            else if (b > 0.6) overrideExpr(CatExpression.closed, d: .05);
                         }
                         else { pose = CatPose.stand; gagPhase = 0; this.step = null; }
                         break;
@@ -204,7 +204,7 @@ public sealed partial class PetBrain
                         gagPhase = f1;
                         drawOffset = new CGVector(edgeSide * 7 * G.min(1, f1 * 4), 0);
                         lookOverride = new CGVector(edgeSide * 0.4, -1);
-                        if (f1 > 0.3) overrideExpr(CatExpression.surprised, sticky: .12);
+                        if (f1 > 0.3) overrideExpr(CatExpression.surprised, d: .12);
                         if (f1 > 0.75) mark = GagMark.alarm;
                         if (b > d) this.step = null;
                         break;
@@ -218,7 +218,7 @@ public sealed partial class PetBrain
                         // a window frame the offset stays as it was.
                         if (hangOffset() is CGVector to) drawOffset = from + (to - from) * (f2 * f2);
                         tilt = -.4 - .7 * f2;
-                        mark = GagMark.alarm; overrideExpr(CatExpression.surprised, sticky: .12);
+                        mark = GagMark.alarm; overrideExpr(CatExpression.surprised, d: .12);
                         if (f2 >= 1) { tilt = 0; this.step = null; }
                         break;
                     case Step.hang(var d):
@@ -228,8 +228,8 @@ public sealed partial class PetBrain
                         double ht = b;
                         // A damped swing from the grab plus a small constant sway.
                         tilt = G.sin(ht * 3.6) * .2 * G.exp(-ht * 1.1) + G.sin(now * 1.9) * .03;
-                        if (b < 0.7) { mark = GagMark.alarm; overrideExpr(CatExpression.surprised, sticky: .12); lookOverride = CGVector.zero; }
-                        else { mark = GagMark.sweat; overrideExpr(CatExpression.annoyed, sticky: .12); lookOverride = new CGVector(-edgeSide * .5, .8); }
+                        if (b < 0.7) { mark = GagMark.alarm; overrideExpr(CatExpression.surprised, d: .12); lookOverride = CGVector.zero; }
+                        else { mark = GagMark.sweat; overrideExpr(CatExpression.annoyed, d: .12); lookOverride = new CGVector(-edgeSide * .5, .8); }
                         if (b > d) this.step = null;
                         break;
                     case Step.pullUp(var tired):
@@ -242,7 +242,7 @@ public sealed partial class PetBrain
                         if (hangOffset() is CGVector grip2) drawOffset = grip2;
                         tilt = G.sin(now * 9) * .025;
                         mark = GagMark.sweat;
-                        overrideExpr(tired && u > .55 ? CatExpression.strain : CatExpression.stare, sticky: .12);
+                        overrideExpr(tired && u > .55 ? CatExpression.strain : CatExpression.stare, d: .12);
                         lookOverride = new CGVector(-edgeSide * .5, .8);
                         if (b >= (tired ? 1.3 : 0.8)) this.step = null;
                         break;
@@ -269,12 +269,12 @@ public sealed partial class PetBrain
                         if (sf < 0.5)
                         {   // Gathering it up: steady, full shake.
                             tremble = sf > 0.1 ? 1 : 0.3;
-                            if (sf > 0.08) overrideExpr(CatExpression.strain, sticky: .12);
+                            if (sf > 0.08) overrideExpr(CatExpression.strain, d: .12);
                         }
                         else
                         {   // Done: held out and still, the eye selling the looks.
                             tremble = 0.25;
-                            overrideExpr(CatExpression.stare, sticky: .12);
+                            overrideExpr(CatExpression.stare, d: .12);
                             lookOverride = CGVector.zero;
                             if (sf > 0.62) mark = GagMark.sweat;
                         }
@@ -299,7 +299,7 @@ public sealed partial class PetBrain
                         if (toy is not Toy kb || kb.h == 0 && kb.vh == 0 || b > 1.5) this.step = null;
                         break;
                     case Step.smug(var d):
-                        pose = CatPose.sit; overrideExpr(CatExpression.drowsy, sticky: .12); lookOverride = CGVector.zero;
+                        pose = CatPose.sit; overrideExpr(CatExpression.drowsy, d: .12); lookOverride = CGVector.zero;
                         if (b > d) this.step = null;
                         break;
                     case Step.nudge(var over):
@@ -327,7 +327,7 @@ public sealed partial class PetBrain
                         break;
                     case Step.watchFall(var d):
                         pose = CatPose.sit;
-                        if (toy is Toy kf && kf.resting != null) overrideExpr(CatExpression.happy, sticky: .12);
+                        if (toy is Toy kf && kf.resting != null) overrideExpr(CatExpression.happy, d: .12);
                         // On timeout a toy still on a surface fades out; a detached one is left
                         // alone.
                         if (b > d || toy == null) { if (toy is Toy kg && !kg.detached) { kg.fading = true; toy = kg; } this.step = null; }
@@ -335,7 +335,7 @@ public sealed partial class PetBrain
                     case Step.noticeTail(var d):
                         pose = CatPose.sit;
                         lookOverride = new CGVector(facingRight ? -1 : 1, -0.25);
-                        if (b > d * .5) overrideExpr(CatExpression.surprised, sticky: .12);
+                        if (b > d * .5) overrideExpr(CatExpression.surprised, d: .12);
                         if (b > d) this.step = null;
                         break;
                     case Step.chaseTail(var d):
@@ -344,17 +344,17 @@ public sealed partial class PetBrain
                         // 10 = 28 rad.
                         spinAngle = 9 * cp + 2.5 * cp * cp;
                         walkPhase += dt * 20;
-                        overrideExpr(CatExpression.surprised, sticky: .12);
+                        overrideExpr(CatExpression.surprised, d: .12);
                         if (b > d) { facingRight = G.rnd01() < .5; this.step = null; }
                         break;
                     case Step.dizzy(var d):
                         pose = CatPose.dizzy; mark = GagMark.stars;
-                        overrideExpr(CatExpression.dizzy, sticky: .12);
+                        overrideExpr(CatExpression.dizzy, d: .12);
                         if (b > d) this.step = null;
                         break;
                     case Step.stagger:
                         mark = GagMark.stars;
-                        overrideExpr(CatExpression.dizzy, sticky: .12);
+                        overrideExpr(CatExpression.dizzy, d: .12);
                         // Moves at 45% of the normal pace; the 6 s limit ends the step if the
                         // target is never reached.
                         bool done = moveToward(staggerX, false, dt * 0.45);
@@ -365,7 +365,7 @@ public sealed partial class PetBrain
                         pose = CatPose.sit;
                         if (G.abs(ghostPoint.x - pos.x) > 10) facingRight = ghostPoint.x > pos.x;
                         lookOverride = ghostLook();
-                        overrideExpr(CatExpression.spooked, sticky: .12);
+                        overrideExpr(CatExpression.spooked, d: .12);
                         if (front && b < .6) mark = GagMark.alarm;
                         if (b > d) this.step = null;
                         break;
@@ -374,7 +374,7 @@ public sealed partial class PetBrain
                         if (G.abs(ghostPoint.x - pos.x) > 10) facingRight = ghostPoint.x > pos.x;
                         lookOverride = ghostLook();
                         tremble = 1;
-                        overrideExpr(CatExpression.hiss, sticky: .12);
+                        overrideExpr(CatExpression.hiss, d: .12);
                         if (b > d) this.step = null;
                         break;
                 }
@@ -418,7 +418,7 @@ public sealed partial class PetBrain
     public bool startKnockOff()
     {
         // Works only on a normal, awake cat that is near an edge; edgeGagSide supplies which side.
-        if (phys != Phys.normal || sleepMode || edgeGagSide() is not double side) return false;
+        if (phys != Phys.grounded || sleepMode || edgeGagSide() is not double side) return false;
         resetPlan();
         plan = knockPlan(side);
         return true;
@@ -442,7 +442,7 @@ public sealed partial class PetBrain
 
     public void startTailChase()
     {
-        if (phys != Phys.normal || sleepMode) return;
+        if (phys != Phys.grounded || sleepMode) return;
         resetPlan();
         plan = tailChasePlan();
     }
@@ -461,9 +461,9 @@ public sealed partial class PetBrain
         ghostPoint = corners.MaxBy(c => c.dist(cursor));
         return
         [
-            new Step.ghostStare(G.rnd(1.6, 2.4), front: true),
+            new Step.ghostStare(G.rnd(1.6, 2.4), startle: true),
             new Step.puff(G.rnd(1.6, 2.2)),
-            new Step.ghostStare(G.rnd(0.8, 1.2), front: false),
+            new Step.ghostStare(G.rnd(0.8, 1.2), startle: false),
             new Step.smug(G.rnd(1.4, 2)),
             new Step.groom(G.rnd(2.5, 4)),
             new Step.sit(G.rnd(2, 4)),
@@ -480,7 +480,7 @@ public sealed partial class PetBrain
 
     public void startGhost()
     {
-        if (phys != Phys.normal || sleepMode) return;
+        if (phys != Phys.grounded || sleepMode) return;
         resetPlan();
         plan = ghostPlan();
     }

@@ -141,7 +141,7 @@ public sealed partial class PetBrain
     {
         switch (st)
         {
-            case Step.go(CGPoint to, SurfaceKind? kind, bool run):
+            case Step.go(CGPoint to, var kind, bool run):
                 var steps = navigate(to, kind, run);
                 plan.InsertRange(0, steps);
                 // go is never a running step itself; it expands into navigation steps and the
@@ -430,7 +430,7 @@ public sealed partial class PetBrain
         walkPhase += maxMove / ((run ? 70 : 30) * scale) * 2 * Math.PI;
         // The phase is wrapped by a whole number of cycles to keep it from growing without bound.
         if (walkPhase > 200 * Math.PI) walkPhase -= 200 * Math.PI;
-        pose = run ? CatPose.gallop : CatPose.walk;
+        pose = run ? CatPose.run : CatPose.walk;
         // True when the remaining gap after this move is under 1.5, the same tolerance as above.
         return Math.Abs(dx) - maxMove < 1.5;
     }

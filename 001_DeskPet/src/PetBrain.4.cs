@@ -129,7 +129,7 @@ public sealed partial class PetBrain
             var mouth = new CGPoint(pos.x + awayDir * 18 * scale, pos.y + 14 * scale);
             // Bats only when the dangled toy is close to the mouth and the pet isn't jumping, at
             // most once every 1.2 s.
-            if (tc.dist(mouth) < 24 * scale && now - lastSwipe > 1.2 && phys == Phys.idle)
+            if (tc.dist(mouth) < 24 * scale && now - lastSwipe > 1.2 && phys == Phys.grounded)
             {
                 lastSwipe = now;
                 interject([new Step.toyBat()], current);
@@ -177,7 +177,7 @@ public sealed partial class PetBrain
 
     public void startYarnPlay()
     {
-        if (phys != Phys.idle) return;
+        if (phys != Phys.grounded) return;
         resetPlan();
         plan = yarnPlan();
     }
@@ -327,7 +327,7 @@ public sealed partial class PetBrain
         // Screen y grows upward here (gravity subtracts from vy), so this is the top edge: a ball
         // moving up past it is pushed back with half its speed.
         if (t.y + 2 * r > sr.maxY && t.vy > 0) { t.y = sr.maxY - 2 * r; t.vy = -t.vy * 0.5; }
-        if (t.vy < 0 && world.landing(t.x, prevY, t.y) is Surface land)
+        if (t.vy < 0 && world.landing(t.x, prevY, t.y, null) is Surface land)
         {
             t.y = land.y;
             // A landing faster than 170 bounces with 40% of its speed, e.g. vy -400 becomes +160;

@@ -7,7 +7,7 @@ public sealed partial class PetBrain
 {
     public abstract partial record Step : System.IEquatable<Step>
     {
-        public sealed partial record sleep(double d) : Step;
+        public sealed partial record sleep : Step;
 
         public sealed record groom(double d) : Step
         {

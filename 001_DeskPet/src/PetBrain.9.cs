@@ -101,7 +101,7 @@ public sealed partial class PetBrain
     /// </summary>
     public record struct JumpArc(CGPoint p0, CGPoint p1, double t0, double dur, double arc, SurfaceKind kind);
 
-    public partial struct Toy : IEquatable<Toy>
+    public partial record struct Toy : IEquatable<Toy>
     {
         public ToyKind kind;
 

@@ -30,11 +30,6 @@ namespace DeskPet {
         public Phys phys = Phys.airborne;
         double fallStartY = double.MinValue;
 
-        record struct JumpArc(
-            double fromX, double fromY,
-            double toX, double toY,
-            double vy0, double rise,
-            double faceRight, double fallDist);
         JumpArc? jumpArc;
 
         /// <summary>
@@ -66,9 +61,6 @@ namespace DeskPet {
         double stepX;
         public CatPose pose = CatPose.fall;
 
-        public record struct Heart(double x, double y, double size, double life, double vy, double phase) {
-            public double age { get; set; }
-        }
         public List<Heart> hearts = new();
 
         public CGVector drawOffset = CGVector.zero;
@@ -90,7 +82,6 @@ namespace DeskPet {
         double censorUntil = double.PositiveInfinity;
 
         /// <summary>The censor box's life: it grows in over 0.2s.</summary>
-        public readonly record struct CensorBox(CGRect rect, double growF, bool did);
         public CensorBox? censorBox {
             get {
                 var r = censorRect;
@@ -229,8 +220,6 @@ namespace DeskPet {
         // ---- toys ----
         public Toy? toy;
 
-        public readonly record struct FallingToy(ToyKind kind, CGPoint bottom, double angle, double alpha, int trail);
-
         public Toy? testToy => toy;
         bool toyHitDone;
 
@@ -300,11 +289,6 @@ namespace DeskPet {
             playUntil = G.max(playUntil, now + 90);
             if (isDog) { fetch = Fetch.chasing; returnTo = null; }
         }
-        public readonly record struct Snapshot(
-            CatRenderState render, ToySnapshot? toy, double scale, string? bubble,
-            List<HeartSnapshot> hearts, double time,
-            double bodyW, double bodyH, GagMark? mark);
-        public readonly record struct HeartSnapshot(double x, double y, double size, double alpha);
 
         public FallingToy? fallingToy {
             get {
@@ -401,7 +385,7 @@ namespace DeskPet {
             playUntil = 0;
             resetPlan();
             // The approach steps run first, then the greeting and the sit.
-            plan = new List<Step>(approachCursor(arrive: true)) {
+            plan = new List<Step>(approachCursor(run: true)) {
                 new Step.say(line(new[] { "Meow? You called?" }, new[] { "Woof? You called?" }), 2.5),
                 new Step.sit(G.rnd(4, 7))
             };

@@ -11,18 +11,6 @@ public interface IPrefsStore
     void set(string key, string? value);
 }
 
-public sealed class MemoryPrefs : IPrefsStore
-{
-    readonly Dictionary<string, string> dict = new();
-    public string? get(string key) => dict.TryGetValue(key, out var v) ? v : null;
-    public void set(string key, string? value)
-    {
-        // Storing null deletes the key, so a later get returns null and Prefs.has reports false.
-        if (value is null) dict.Remove(key);
-        else dict[key] = value;
-    }
-}
-
 public static class Prefs
 {
     /// <summary>

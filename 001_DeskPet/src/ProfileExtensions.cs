@@ -44,11 +44,11 @@ public static class ProfileExtensions
 
     extension(Breed b)
     {
-        // This depends on enum order. Every Breed value from frenchBulldog through beagle counts
-        // as a dog, and everything else counts as a cat. A new dog breed declared outside that
-        // range would be treated as a cat by breeds, by the allowedPatterns fallback and by
-        // anything else that reads species.
-        public Species species => b is >= Breed.frenchBulldog and <= Breed.beagle ? Species.dog : Species.cat;
+        // This depends on enum order. Every Breed value from mutt through pug counts as a dog,
+        // and everything else counts as a cat. A new dog breed declared outside that range would
+        // be treated as a cat by breeds, by the allowedPatterns fallback and by anything else that
+        // reads species.
+        public Species species => b is >= Breed.mutt and <= Breed.pug ? Species.dog : Species.cat;
 
         // Values missing from the table show their enum name instead of an empty title.
         public string title => b switch

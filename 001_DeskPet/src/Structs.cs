@@ -15,10 +15,10 @@ public readonly record struct RGB(double r, double g, double b)
     public double luminance => 0.299 * r + 0.587 * g + 0.114 * b;
 }
 
-public readonly record struct CGColor(double r, double g, double b, double a)
+public record struct CGColor(double r, double g, double b, double a = 1)
 {
     /// <summary>
     /// Plain gray components, without the gamma conversion that cgGray applies.
     /// </summary>
-    public static CGColor gray(double gray, double alpha) => new(gray, gray, gray, alpha);
+    public static CGColor gray(double gray, double alpha = 1) => new(gray, gray, gray, alpha);
 }

@@ -77,7 +77,7 @@ public record struct Surface(SurfaceKind kind, double y, double minX, double max
 
 /// A read-only snapshot of another app's window. The caller does not have to
 /// know about NSWindow.
-public readonly record struct TrackedWindow(uint id, CGRect frame, string owner, int pid);
+public record struct TrackedWindow(uint id, CGRect frame, string owner, int pid);
 
 /// Information about a display (screen).
 public sealed class ScreenInfo

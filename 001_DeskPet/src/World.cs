@@ -173,10 +173,10 @@ public sealed class World
                 {
                     // The dock top sits 4 points below the visible area's edge, and the floor is
                     // split into the parts left and right of the dock.
-                    list.Add(new Surface(SurfaceKind.dock, f.minY + dockH - 4, d.dockMinX, d.dockMaxX));
+                    list.Add(new Surface(SurfaceKind.dock, f.minY + dockH - 4, d.minX, d.maxX));
                     dockSurface = list[^1];
-                    list.Add(new Surface(SurfaceKind.floor(i, 0), f.minY, f.minX + 10, d.dockMinX));
-                    list.Add(new Surface(SurfaceKind.floor(i, 1), f.minY, d.dockMaxX, f.maxX - 10));
+                    list.Add(new Surface(SurfaceKind.floor(i, 0), f.minY, f.minX + 10, d.minX));
+                    list.Add(new Surface(SurfaceKind.floor(i, 1), f.minY, d.maxX, f.maxX - 10));
                 }
                 else
                 {

@@ -118,8 +118,8 @@ public static class Clips
         CGPoint @base = new(feet.x + s * head.x * f, feet.y - head.y * f);
         CGPoint at = m switch
         {
-            GagMark.bubble => new CGPoint(@base.x + s * 2 * f, @base.y - 18 * f),
-            GagMark.woozy => new CGPoint(@base.x, @base.y - 16 * f),
+            GagMark.alarm => new CGPoint(@base.x + s * 2 * f, @base.y - 18 * f),
+            GagMark.stars => new CGPoint(@base.x, @base.y - 16 * f),
             _ => new CGPoint(@base.x - s * 14 * f, @base.y - 6 * f)
         };
         gc.saveGState();
@@ -252,11 +252,11 @@ public static class Clips
         double k = 1.45 / G.max(1, p.breed.shape.scale);
         CatRenderState st = new()
         {
-            pose = CatPose.idle,
+            pose = CatPose.sit,
             time = t,
             look = new CGVector(0.3, 0.1),
             expression = lt is > 0.7 and < 1.9 ? CatExpression.happy :
-                (lt % 1.6 < 0.1 ? CatExpression.blink : CatExpression.neutral)
+                (lt % 1.6 < 0.1 ? CatExpression.blink : CatExpression.normal)
         };
         CGPoint home = new(size.width / 2, ground(size));
         pet(gc, p, st, home, k, G.min(1, lt / 0.15), squash);
@@ -294,7 +294,7 @@ public static class Clips
     public static void breeds(CGContext gc, CGSize size, double t)
     {
         backdrop(gc, size);
-        Breed[] cast = { Breed.maineCoon, Breed.husky, Breed.orientalShorthair, Breed.pug, Breed.siamese, Breed.labradorRetriever, Breed.persian, Breed.beagle, Breed.bengal, Breed.goldenRetriever, Breed.britishShorthair, Breed.corgi, Breed.ragdoll, Breed.germanShepherd, Breed.birman, Breed.dachshund };
+        Breed[] cast = { Breed.maineCoon, Breed.husky, Breed.abyssinian, Breed.pug, Breed.siamese, Breed.labrador, Breed.persian, Breed.beagle, Breed.bengal, Breed.golden, Breed.british, Breed.corgi, Breed.ragdoll, Breed.germanShepherd, Breed.siberian, Breed.dachshund };
         const double spacing = 108, speed = 52;
         double loop = size.width + spacing;
         double ground2 = ground(size);
@@ -329,7 +329,7 @@ public static class Clips
     {
         // Same offscreen window trick: a plain gradient behind the close-ups.
         backdrop(gc, size, new CGRect(-100, size.height + 100, 10, 10));
-        Breed[] che = { Breed.siamese, Breed.persian, Breed.pug, Breed.britishShorthair, Breed.poodle, Breed.goldenRetriever };
+        Breed[] che = { Breed.siamese, Breed.persian, Breed.pug, Breed.british, Breed.poodle, Breed.golden };
         // Each breed gets an equal slice of the clip, 1 s for six faces.
         double per = duration(ClipKind.faces) / che.Length;
         void portrait(Breed b, double lt, double alpha)
@@ -337,10 +337,10 @@ public static class Clips
             PetProfile p = breed(b);
             CatRenderState st = new()
             {
-                pose = CatPose.idle,
+                pose = CatPose.sit,
                 time = t,
                 look = new CGVector(0.2, 0.05),
-                expression = lt > per * 0.55 && lt < per * 0.72 ? CatExpression.blink : CatExpression.neutral
+                expression = lt > per * 0.55 && lt < per * 0.72 ? CatExpression.blink : CatExpression.normal
             };
             // Zoom grows by 4% across a chapter.
             double k = 2.6 * (1 + 0.04 * lt / per); // slow zoom per chapter
@@ -387,13 +387,13 @@ public static class Clips
             case 0:
                 {
                     backdrop(gc, size);
-                    PetProfile su = breed(Breed.shibaInu);
+                    PetProfile su = breed(Breed.shiba);
                     double k = 1.4 / G.max(1, su.breed.shape.scale);
                     CGPoint feet = new(size.width / 2, floor);
                     CatRenderState st = new() { time = t };
                     if (lt < 1.7)
                     {
-                        st.pose = CatPose.tailChase;
+                        st.pose = CatPose.chase;
                         st.phase = lt * 20;
                         st.expression = CatExpression.dizzy;
                         // Spin accelerates with time, so the dog gets dizzier the longer it
@@ -403,11 +403,11 @@ public static class Clips
                     }
                     else
                     {
-                        st.pose = CatPose.wobble;
+                        st.pose = CatPose.dizzy;
                         st.phase = 1;
-                        st.expression = CatExpression.woozy;
+                        st.expression = CatExpression.dizzy;
                         pet(gc, su, st, feet, k);
-                        mark(gc, GagMark.woozy, su, st, feet, k, t);
+                        mark(gc, GagMark.stars, su, st, feet, k, t);
                     }
                     caption(gc, "Chases its tail", size);
                     return;
@@ -416,31 +416,31 @@ public static class Clips
             case 1:
                 {
                     backdrop(gc, size);
-                    PetProfile cat = breed(Breed.tabby);
+                    PetProfile cat = breed(Breed.domestic);
                     const double k = 1.4;
                     CGPoint feet = new(size.width * 0.42, floor);
                     CatRenderState st = new() { time = t, look = new CGVector(0.75, 0.65) };
                     if (lt < 0.8)
                     {
-                        st.pose = CatPose.idle;
-                        st.expression = CatExpression.startled;
+                        st.pose = CatPose.sit;
+                        st.expression = CatExpression.surprised;
                         pet(gc, cat, st, feet, k);
                         if (lt < 0.4)
                         {
-                            mark(gc, GagMark.bubble, cat, st, feet, k, t);
+                            mark(gc, GagMark.alarm, cat, st, feet, k, t);
                         }
                     }
                     else if (lt < 2.0)
                     {
-                        st.pose = CatPose.frozen;
-                        st.expression = CatExpression.scared;
+                        st.pose = CatPose.puff;
+                        st.expression = CatExpression.spooked;
                         st.tremble = 1;
                         pet(gc, cat, st, feet, k);
                     }
                     else
                     {
-                        st.pose = CatPose.idle;
-                        st.expression = CatExpression.relieved;
+                        st.pose = CatPose.sit;
+                        st.expression = CatExpression.happy;
                         st.look = CGVector.zero;
                         pet(gc, cat, st, feet, k);
                     }
@@ -460,15 +460,15 @@ public static class Clips
                     CatRenderState st = new() { time = t };
                     if (lt < 1.1)
                     {
-                        st.pose = CatPose.walkEdge;
+                        st.pose = CatPose.teeter;
                         st.phase = lt / 1.1;
-                        st.expression = lt > 0.4 ? CatExpression.dizzy : CatExpression.neutral;
+                        st.expression = lt > 0.4 ? CatExpression.dizzy : CatExpression.normal;
                         st.look = new CGVector(0.4, -1);
                         CGPoint feet = new(insetRight - 6, floor);
                         pet(gc, dog, st, feet, k);
                         if (lt > 0.75)
                         {
-                            mark(gc, GagMark.bubble, dog, st, feet, k, t);
+                            mark(gc, GagMark.alarm, dog, st, feet, k, t);
                         }
                     }
                     else if (lt < 1.35)
@@ -485,7 +485,7 @@ public static class Clips
                     {
                         st.pose = CatPose.hang;
                         st.facingRight = false;
-                        st.expression = CatExpression.panicked;
+                        st.expression = CatExpression.surprised;
                         double sw = lt - 1.35;
                         // A damped swing settling as it hangs.
                         st.tilt = G.sin(sw * 3.6) * 0.2 * G.exp(-sw * 1.1);
@@ -509,8 +509,8 @@ public static class Clips
     {
         backdrop(gc, size);
         double ground2 = ground(size);
-        PetProfile dog = profile.species == Species.dog ? profile : breed(Breed.labradorRetriever);
-        ToyKind kind = ToyKind.ball;
+        PetProfile dog = profile.species == Species.dog ? profile : breed(Breed.labrador);
+        ToyKind kind = ToyKind.tennis;
         double k = 1.3 / G.max(1, dog.breed.shape.scale);
         const double toyK = 1.3;
         double petX = size.width * 0.30;
@@ -527,7 +527,7 @@ public static class Clips
             // second.
             toyAt.x = size.width + 20 - u * (size.width + 20 - restX);
             roll = -u * 8;
-            st.pose = CatPose.idle;
+            st.pose = CatPose.sit;
         }
         else if (t < 1.7)
         {
@@ -538,7 +538,7 @@ public static class Clips
         {
             // Airborne: up and toward the toy.
             double u = (t - 1.7) / 0.6;
-            st.pose = CatPose.startled;
+            st.pose = CatPose.jump;
             st.tilt = 0.35 - 0.7 * u;
             // A parabolic hop 176 px high at mid-flight, landing just short of the ball.
             feet = new CGPoint(petX + (restX - 22 - petX) * u, ground2 - 176 * u * (1 - u));
@@ -547,7 +547,7 @@ public static class Clips
         {
             double d = t - 2.3;
             feet = new CGPoint(restX - 22, ground2);
-            st.pose = d < 0.5 ? CatPose.sit : CatPose.idle;
+            st.pose = d < 0.5 ? CatPose.sit : CatPose.sit;
             st.expression = CatExpression.happy;
             // After the pounce the ball rolls on with decaying speed, bouncing lower each time.
             toyAt.x = restX + 150 * (1 - G.exp(-2.2 * d)); // rolling forward
@@ -614,7 +614,7 @@ public static class Clips
         scene(gc, size, new List<CGRect> { w2, w1 });
 
         // Fetch always uses a dog; a cat profile is replaced by a labrador.
-        PetProfile dog = profile.species == Species.dog ? profile : breed(Breed.labradorRetriever);
+        PetProfile dog = profile.species == Species.dog ? profile : breed(Breed.labrador);
         double k = 1.1 / G.max(1, dog.breed.shape.scale);
         double scale = unit(dog, k);
         // Ball radius in pixels, tied to the dog scale so ball and mouth match.
@@ -692,7 +692,7 @@ public static class Clips
         CGPoint restAt = flight(3.0);
 
         CGPoint feet = new(liftX, floorY);
-        st.pose = CatPose.idle;
+        st.pose = CatPose.sit;
         st.facingRight = true;
         bool inMouth = false;
         CGPoint? ball = ballStart;
@@ -722,7 +722,7 @@ public static class Clips
         {
             // Airborne arc onto the lower shelf.
             feet = arc(new CGPoint(reachX, floorY), new CGPoint(w2.minX + 18, floorY2), (t - 2.6) / 0.55, 26);
-            st.pose = CatPose.startled;
+            st.pose = CatPose.jump;
             st.tilt = -0.3;
         }
         else if (t < 3.6)
@@ -756,7 +756,7 @@ public static class Clips
             // Arcs up and over the gap onto the upper shelf.
             inMouth = true;
             feet = arc(new CGPoint(dropX, floorY2), new CGPoint(reachX - 20, floorY), (t - 4.9) / 0.55, 40);
-            st.pose = CatPose.startled;
+            st.pose = CatPose.jump;
             st.tilt = 0.35;
             st.facingRight = false;
         }
@@ -774,7 +774,7 @@ public static class Clips
         {
             // Sitting by the dropped ball.
             feet = new CGPoint(perchX, floorY);
-            st.pose = CatPose.idle;
+            st.pose = CatPose.sit;
             st.facingRight = false;
             st.expression = CatExpression.happy;
             st.look = new CGVector(0.3, 0.4);
@@ -837,7 +837,7 @@ public static class Clips
         }
         if (ball.HasValue)
         {
-            toy(gc, ToyKind.ball, ball.Value, scale, t * 3);
+            toy(gc, ToyKind.tennis, ball.Value, scale, t * 3);
         }
         if (hand.HasValue)
         {
@@ -861,7 +861,7 @@ public static class Clips
         scene(gc, size, new List<CGRect> { w1, w2 });
 
         // Teaser always uses a cat; a dog profile is replaced by a tabby.
-        PetProfile cat = profile.species == Species.cat ? profile : breed(Breed.tabby);
+        PetProfile cat = profile.species == Species.cat ? profile : breed(Breed.domestic);
         double k = 1.15 / G.max(1, cat.breed.shape.scale);
         double scale = unit(cat, k);
         double r = 6.5 * scale;
@@ -885,7 +885,7 @@ public static class Clips
             st.facingRight = facing > 0;
             if (t > 1.3 && t < 1.8)
             {
-                st.pose = CatPose.startled;
+                st.pose = CatPose.jump;
                 st.tilt = 0.3;
                 // Start and end are the same point, so this is a hop in place.
                 feet = arc(new CGPoint(catX, lowY), new CGPoint(catX, lowY), (t - 1.3) / 0.5, 22);
@@ -910,7 +910,7 @@ public static class Clips
             ball = new CGPoint(old.x + (sillEnd.x - old.x) * u, old.y + (sillEnd.y - old.y) * u);
             // 4.51 is (2.4 - 0.35) × 2.2: where the lagging cat was at that moment.
             feet = new CGPoint(w * 0.3 + w * 0.17 * G.sin(4.51), lowY);
-            st.pose = CatPose.idle;
+            st.pose = CatPose.sit;
             st.look = new CGVector(0.7, 0.7);
         }
         else if (t < 3.4)
@@ -936,7 +936,7 @@ public static class Clips
         {
             ball = sillEnd;
             feet = arc(new CGPoint(w1.maxX - 14, lowY), new CGPoint(sillEnd.x - 26, highY), (t - 4.4) / 0.6, 34);
-            st.pose = CatPose.startled;
+            st.pose = CatPose.jump;
             st.tilt = 0.4;
             st.facingRight = true;
         }
@@ -944,7 +944,7 @@ public static class Clips
         {
             ball = new CGPoint(sillEnd.x + 3 * G.sin(t * 20), sillEnd.y + 2 * G.cos(t * 17));
             feet = new CGPoint(sillEnd.x - 26, highY);
-            st.pose = CatPose.swat;
+            st.pose = CatPose.bat;
             // Two swats per second.
             st.phase = (t - 5.0) / 0.5 % 1;
             st.facingRight = true;
@@ -956,7 +956,7 @@ public static class Clips
             ball = new CGPoint(sillEnd.x - 150 * u, sillEnd.y + 40 * u);
             spin = 1;
             feet = new CGPoint(sillEnd.x - 26, highY);
-            st.pose = CatPose.idle;
+            st.pose = CatPose.sit;
             st.facingRight = false;
             st.look = new CGVector(-0.7, 0.3);
         }
@@ -983,8 +983,8 @@ public static class Clips
         CatRenderState st = new() { time = t, facingRight = true };
         if (t < 1.0)
         {
-            st.pose = CatPose.idle;
-            st.expression = t > 0.6 && t < 0.72 ? CatExpression.blink : CatExpression.neutral;
+            st.pose = CatPose.sit;
+            st.expression = t > 0.6 && t < 0.72 ? CatExpression.blink : CatExpression.normal;
         }
         else if (t < 1.35)
         {
@@ -998,7 +998,7 @@ public static class Clips
             // phase.
             st.phase = G.min(1, (t - 1.35) / 0.6) * (1 - G.max(0, (t - 3.35) / 0.5));
             st.expression = t is > 2.05 and < 3.15 ? CatExpression.yawn :
-                (t > 1.6 ? CatExpression.straining : CatExpression.neutral);
+                (t > 1.6 ? CatExpression.strain : CatExpression.normal);
         }
         else if (t < 4.55)
         {
@@ -1009,7 +1009,7 @@ public static class Clips
         }
         else
         {
-            st.pose = CatPose.idle;
+            st.pose = CatPose.sit;
             st.expression = CatExpression.happy;
         }
         pet(gc, p, st, feet, k);
@@ -1028,7 +1028,7 @@ public static class Clips
         PetProfile p = profile;
         p.size = 1;
         // Dogs play with a ball, cats with yarn.
-        ToyKind kind = p.species == Species.dog ? ToyKind.ball : ToyKind.yarn;
+        ToyKind kind = p.species == Species.dog ? ToyKind.tennis : ToyKind.yarn;
         double k = 1.35 / G.max(1, p.breed.shape.scale);
         double f = unit(p, k);
         CGPoint feet = new(size.width * 0.45, ground2);
@@ -1039,7 +1039,7 @@ public static class Clips
         {
             // Batting the toy forward, on repeat.
             double loop = (t / 0.7) % 1;
-            st.pose = CatPose.swat;
+            st.pose = CatPose.bat;
             st.phase = loop;
             st.expression = CatExpression.happy;
             st.look = new CGVector(0.6, -0.4);
@@ -1061,7 +1061,7 @@ public static class Clips
         else if (t < 3.6)
         {
             // Looks up as the toy fades away.
-            st.pose = CatPose.idle;
+            st.pose = CatPose.sit;
             st.look = new CGVector(0.3, 0.1);
             alpha = G.max(0, 1 - (t - 2.8) / 0.6);
             toyAt.x = feet.x + 30 * f;
@@ -1069,8 +1069,8 @@ public static class Clips
         else
         {
             // Settle back down; the toy is gone.
-            st.pose = CatPose.shake;
-            st.expression = CatExpression.relieved;
+            st.pose = CatPose.stand;
+            st.expression = CatExpression.happy;
             alpha = 0;
         }
         pet(gc, p, st, feet, k);

@@ -8,5 +8,5 @@ public interface ILicenseStorage
     /// result.
     /// </summary>
     LicenseRecord? load();
-    void save(LicenseRecord r);
+    void save(LicenseRecord? r);
 }

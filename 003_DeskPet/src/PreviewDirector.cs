@@ -93,18 +93,18 @@ namespace DeskPet
             return new List<Beat>
             {
                 new Beat(CatPose.sit, 3.8, tip, first ? 0.2 : 0.9),
-                new Beat(CatPose.turn, 0.5, thoughtDelay: 0.25),
+                new Beat(CatPose.stand, 0.5, thoughtDelay: 0.25),
                 new Beat(CatPose.walk, 3.6, new PreviewThought.walk(), 0.6),
                 new Beat(CatPose.run, 2.6 + 1.4 * e, new PreviewThought.run(), 0.4),
                 new Beat(CatPose.walk, 1.3, thoughtDelay: 0.25),
-                new Beat(CatPose.turn, 0.5, thoughtDelay: 0.25),
+                new Beat(CatPose.stand, 0.5, thoughtDelay: 0.25),
                 new Beat(CatPose.sit, 2.2, thoughtDelay: 0.25),
-                new Beat(CatPose.lay, 3.0, thoughtDelay: 0.25),
-                new Beat(CatPose.yawn, 1.4, expression: CatExpression.sleeping),
+                new Beat(CatPose.lie, 3.0, thoughtDelay: 0.25),
+                new Beat(CatPose.stretch, 1.4, expression: CatExpression.closed),
                 new Beat(CatPose.sleep, 3.2 + 2.5 * n, new PreviewThought.zzz(), 0.8),
-                new Beat(CatPose.yawn, 0.8, thoughtDelay: 0.25),
+                new Beat(CatPose.stretch, 0.8, thoughtDelay: 0.25),
                 new Beat(CatPose.jump, 2.7 - 0.8 * e),
-                new Beat(CatPose.yawn, 0.6, thoughtDelay: 0.25)
+                new Beat(CatPose.stretch, 0.6, thoughtDelay: 0.25)
             };
         }
 
@@ -142,7 +142,7 @@ namespace DeskPet
             if (!started) { return; }
             // Drowsy pets skip the lead-in yawn in the sleep reactions because they are already
             // yawning or asleep.
-            bool drowsy = beat.pose == CatPose.sleep || beat.pose == CatPose.yawn;
+            bool drowsy = beat.pose == CatPose.sleep || beat.pose == CatPose.stretch;
             Reaction reaction;
             List<Beat> beats;
             if (old.species != @new.species)
@@ -153,12 +153,12 @@ namespace DeskPet
             else if (old.breed != @new.breed)
             {
                 reaction = Reaction.breed;
-                beats = new List<Beat> { new Beat(CatPose.turn, 3.2, new PreviewThought.breed(), 0.25, CatExpression.happy) };
+                beats = new List<Beat> { new Beat(CatPose.stand, 3.2, new PreviewThought.breed(), 0.25, CatExpression.happy) };
             }
             else if (old.coat != @new.coat)
             {
                 reaction = Reaction.coat;
-                beats = new List<Beat> { new Beat(CatPose.turn, 3.0, new PreviewThought.coat(), 0.25, CatExpression.happy) };
+                beats = new List<Beat> { new Beat(CatPose.stand, 3.0, new PreviewThought.coat(), 0.25, CatExpression.happy) };
             }
             else if (old.preset != @new.preset && @new.preset != PersonalityPreset.custom)
             {
@@ -169,10 +169,10 @@ namespace DeskPet
                     case PersonalityPreset.lazy:
                         beats = drowsy
                             ? new List<Beat>()
-                            : new List<Beat> { new Beat(CatPose.yawn, 0.7, null, 0.25, CatExpression.sleeping) };
+                            : new List<Beat> { new Beat(CatPose.stretch, 0.7, null, 0.25, CatExpression.closed) };
                         beats.Add(new Beat(CatPose.sleep, 3.4, said));
                         break;
-                    case PersonalityPreset.energetic:
+                    case PersonalityPreset.playful:
                         beats = new List<Beat> { new Beat(CatPose.run, 3.4, said) };
                         break;
                     case PersonalityPreset.foodie:
@@ -193,7 +193,7 @@ namespace DeskPet
                 reaction = Reaction.sleepiness;
                 beats = drowsy
                     ? new List<Beat>()
-                    : new List<Beat> { new Beat(CatPose.yawn, 0.6, null, 0.25, CatExpression.sleeping) };
+                    : new List<Beat> { new Beat(CatPose.stretch, 0.6, null, 0.25, CatExpression.closed) };
                 beats.Add(new Beat(CatPose.sleep, 3.2, new PreviewThought.nap()));
             }
             else if (old.personality.appetite != @new.personality.appetite)
@@ -358,7 +358,7 @@ namespace DeskPet
             // Blinks for 0.13 s every 4 s.
             bool blink = now % 4 < 0.13;
             state.expression = beat.expression
-                ?? (beat.pose == CatPose.sleep ? CatExpression.asleep : blink ? CatExpression.blink : CatExpression.normal);
+                ?? (beat.pose == CatPose.sleep ? CatExpression.closed : blink ? CatExpression.blink : CatExpression.normal);
             state.look = thoughtAlpha(now) > 0.3 && beat.pose != CatPose.sleep ? new CGVector(0.15, 0.6) : new CGVector(0.3, 0.1);
             return state;
         }

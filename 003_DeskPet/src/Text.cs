@@ -31,7 +31,7 @@ public static class Fonts
         {
             // A missing family falls back to the default face, and that face is cached under the
             // key.
-            f = SKTypeface.FromFamilyName(uiFamily, weight, SKFontStyleWidth.Normal, SKFontStyleSlant.Upright)
+            f = SKTypeface.FromFamilyName(uiFamily, (SKFontStyleWeight)weight, SKFontStyleWidth.Normal, SKFontStyleSlant.Upright)
                 ?? SKTypeface.Default;
             faces[key] = f;
         }

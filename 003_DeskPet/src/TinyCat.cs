@@ -53,7 +53,7 @@ namespace DeskPet
                 hunger           => $"I get hungry every {p.personality.hungerText} 🍗",
                 size { bigger: var b } => b ? "Bigger on your screen! 🔍" : "Smaller on your screen 🤏",
                 follow { on: var o }   => o ? "I'll hop to the window you use 🪟" : "I'll stay right where I am 📍",
-                preset { pr: var pr }  => pr switch { PersonalityPreset.Lazy => "Lazy days… so comfy 😴", PersonalityPreset.Curious => "A bit of everything 🐾", PersonalityPreset.Lively => "So much energy! ⚡", PersonalityPreset.Greedy => "Food is life 🍗", _ => "Just right ✨" },
+                preset { pr: var pr }  => pr switch { PersonalityPreset.lazy => "Lazy days… so comfy 😴", PersonalityPreset.balanced => "A bit of everything 🐾", PersonalityPreset.playful => "So much energy! ⚡", PersonalityPreset.foodie => "Food is life 🍗", _ => "Just right ✨" },
                 love             => dog ? "Woof! Love you ❤️" : "Purr… love you ❤️",
                 wake             => "Huh? I'm up! 😳",
                 tip { i: int i } => (i % tipCount) switch

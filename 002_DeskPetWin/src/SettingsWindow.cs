@@ -148,7 +148,7 @@ public sealed class SettingsWindow : Window
     // ------------------------------------------------------------------ helpers
 
     private Species species => store.profile.species;
-    private string petWord => species == Species.Dog ? "dog" : "cat";
+    private string petWord => species == Species.dog ? "dog" : "cat";
 
     /// <summary>Applies an edit to the stored profile (a no-op when nothing
     /// changed).</summary>
@@ -171,7 +171,7 @@ public sealed class SettingsWindow : Window
     /// mark appears.
     /// </summary>
     private void setTrait(Func<Personality, Personality> change) =>
-        edit(p => { p.personality = change(p.personality); p.preset = PersonalityPreset.Custom; return p; });
+        edit(p => { p.personality = change(p.personality); p.preset = PersonalityPreset.custom; return p; });
 
     // ================================================================ panes
 
@@ -319,7 +319,7 @@ public sealed class SettingsWindow : Window
             if (i >= 0 && i < patternItems.Count)
                 edit(p => { var c = p.coat; c.pattern = patternItems[i]; p.coat = c; return p; });
         };
-        whiteBox.ItemsSource = WhiteMarksCases.allCases.Select(w => w.get_title()).ToList();
+        whiteBox.ItemsSource = WhiteMarksCases.allCases.Select(w => w.title).ToList();
         whiteBox.SelectionChanged += (_, _) =>
         {
             var i = whiteBox.SelectedIndex;
@@ -341,8 +341,8 @@ public sealed class SettingsWindow : Window
         var chips = new List<Control>();
         foreach (var preset in PresetCases.allCases)
         {
-            if (preset == PersonalityPreset.Custom) continue;
-            var chip = new Ui.Chip(preset.get_emoji() + " " + preset.get_title(), preset.get_blurb(), () => applyPreset(preset));
+            if (preset == PersonalityPreset.custom) continue;
+            var chip = new Ui.Chip(preset.emoji + " " + preset.title, preset.blurb, () => applyPreset(preset));
             presetChips[preset] = chip;
             chips.Add(chip);
         }
@@ -360,13 +360,13 @@ public sealed class SettingsWindow : Window
         followToggle.IsCheckedChanged += (_, _) =>
             edit(p => { p.followActiveWindow = followToggle.IsChecked ?? false; return p; });
         sizeSlider.ValueChanged += (_, e) => edit(p => { p.size = e.NewValue; return p; });
-        loginToggle.IsChecked = DeskPet.Core.WinSystem.launchAtLogin;
+        loginToggle.IsChecked = WinSystem.launchAtLogin;
         loginToggle.IsCheckedChanged += (_, _) =>
         {
             // Launch-at-login lives in the system rather than the profile, so this handler
             // bypasses edit and needs its own syncing check.
             if (syncing) return;
-            DeskPet.Core.WinSystem.launchAtLogin = loginToggle.IsChecked ?? false;
+            WinSystem.launchAtLogin = loginToggle.IsChecked ?? false;
             // This records that the user has chosen a sign-in setting explicitly.
             Prefs.setBool("deskpet.loginItemConfigured", true);
         };
@@ -382,13 +382,13 @@ public sealed class SettingsWindow : Window
     /// pattern or colour the new breed lacks.
     /// </summary>
     private void selectBreed(Breed b) =>
-        edit(p => { p.breed = b; p.coat = DeskPet.Core.ProfileExtensions.get_defaultCoat(b); return p; });
+        edit(p => { p.breed = b; p.coat = b.defaultCoat; return p; });
 
     private void applyPreset(PersonalityPreset preset)
     {
         // A preset with no trait set (such as Custom) is ignored, leaving the current traits
         // untouched.
-        if (DeskPet.Core.ProfileExtensions.get_traits(preset) is not Personality t) return;
+        if (preset.traits is not Personality t) return;
         edit(p => { p.preset = preset; p.personality = t; return p; });
     }
 
@@ -433,8 +433,8 @@ public sealed class SettingsWindow : Window
             if (shownBreed != profile.breed)
             {
                 shownBreed = profile.breed;
-                patternItems = DeskPet.Core.ProfileExtensions.get_allowedPatterns(profile.breed).ToList();
-                patternBox.ItemsSource = patternItems.Select(x => x.get_title()).ToList();
+                patternItems = profile.breed.allowedPatterns.ToList();
+                patternBox.ItemsSource = patternItems.Select(x => x.title).ToList();
             }
             // When the coat's pattern is not allowed for this breed, IndexOf gives -1 and the box
             // is left empty rather than showing a wrong pattern.
@@ -444,12 +444,12 @@ public sealed class SettingsWindow : Window
             if (whiteBox.SelectedIndex != wi) whiteBox.SelectedIndex = wi;
 
             foreach (var (id, chip) in presetChips) chip.selected = profile.preset == id;
-            customMark.IsVisible = profile.preset == PersonalityPreset.Custom;
+            customMark.IsVisible = profile.preset == PersonalityPreset.custom;
             energy.set(profile.personality.energy, "How fast it moves, how often and how far it walks and tumbles.");
             sleepiness.set(profile.personality.sleepiness,
-                $"Naps after you've been away {DeskPet.Core.ProfileExtensions.get_napMinutes(profile.personality)} min; sleepier pets also lie down to rest more often.");
+                $"Naps after you've been away {profile.personality.napMinutes} min; sleepier pets also lie down to rest more often.");
             appetite.set(profile.personality.appetite,
-                $"Gets hungry about every {DeskPet.Core.ProfileExtensions.get_hungerText(profile.personality)}. A hungry {petWord} quietly waits by an empty bowl — use Feed.");
+                $"Gets hungry about every {profile.personality.hungerText}. A hungry {petWord} quietly waits by an empty bowl — use Feed.");
 
             // IsChecked is written only when it differs, so an unchanged value does not raise
             // IsCheckedChanged.
@@ -476,9 +476,9 @@ public sealed class SettingsWindow : Window
         // Breeds ---------------------------------------------------------
         breedChips.Clear();
         var chips = new List<Control>();
-        foreach (var b in DeskPet.Core.ProfileExtensions.get_breeds(species))
+        foreach (var b in species.breeds)
         {
-            var chip = new Ui.Chip(b.get_title(), b.get_blurb(), () => selectBreed(b));
+            var chip = new Ui.Chip(b.title, b.blurb, () => selectBreed(b));
             breedChips[b] = chip;
             chips.Add(chip);
         }
@@ -487,9 +487,9 @@ public sealed class SettingsWindow : Window
         // Coat colors ----------------------------------------------------
         colorSwatches.Clear();
         colorRow.Children.Clear();
-        foreach (var c in DeskPet.Core.ProfileExtensions.get_colors(species))
+        foreach (var c in species.colors)
         {
-            var swatch = new Ui.Swatch(new[] { Ui.toColor(c.get_base()) }, c.titleFor(species),
+            var swatch = new Ui.Swatch(new[] { Ui.toColor(c.@base) }, c.titleFor(species),
                 () => edit(p => { var k = p.coat; k.color = c; p.coat = k; return p; }));
             colorSwatches[c] = swatch;
             colorRow.Children.Add(swatch);
@@ -498,14 +498,14 @@ public sealed class SettingsWindow : Window
         // Eyes -----------------------------------------------------------
         eyeSwatches.Clear();
         eyesRow.Children.Clear();
-        foreach (var e in DeskPet.Core.ProfileExtensions.get_eyeColors(species))
+        foreach (var e in species.eyeColors)
         {
             // Heterochromia shows two halves, blue plus green for cats or amber for dogs; every
             // other eye colour shows as a single swatch.
-            var halves = e == EyeColor.Heterochromia
-                ? new[] { Ui.toColor(EyeColor.Blue.get_rgb()), Ui.toColor((species == Species.Dog ? EyeColor.Amber : EyeColor.Green).get_rgb()) }
-                : new[] { Ui.toColor(e.get_rgb()) };
-            var swatch = new Ui.Swatch(halves, e.get_title(), () => edit(p => { var k = p.coat; k.eyes = e; p.coat = k; return p; }));
+            var halves = e == EyeColor.odd
+                ? new[] { Ui.toColor(EyeColor.blue.rgb), Ui.toColor((species == Species.dog ? EyeColor.amber : EyeColor.green).rgb) }
+                : new[] { Ui.toColor(e.rgb) };
+            var swatch = new Ui.Swatch(halves, e.title, () => edit(p => { var k = p.coat; k.eyes = e; p.coat = k; return p; }));
             eyeSwatches[e] = swatch;
             eyesRow.Children.Add(swatch);
         }

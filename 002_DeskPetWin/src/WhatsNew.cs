@@ -1,5 +1,3 @@
-using DeskPet.Assets;
-
 namespace DeskPet.Win;
 
 /// <summary>One release-notes entry: a version, a title, its lines and an optional footer with a link.</summary>
@@ -41,9 +39,9 @@ public static class WhatsNew
                 title: "Stretch break 🥱",
                 items:
                 [
-                    new(emoji: "🥱", text: "New in Chill: every now and then your pet gets up, stretches from nose to tail and gives a big yawn.", clip: ClipKind.Stretch),
-                    new(emoji: "🎾", text: "Play: throw the ball and your dog runs after it and brings it right back. Cats chase the yarn.", clip: ClipKind.Fetch),
-                    new(emoji: "🛠", text: "Fixed in Play: a thrown ball or yarn now stays where it lands instead of popping back next to your pet.", clip: ClipKind.Yarn),
+                    new(emoji: "🥱", text: "New in Chill: every now and then your pet gets up, stretches from nose to tail and gives a big yawn.", clip: ClipKind.stretch),
+                    new(emoji: "🎾", text: "Play: throw the ball and your dog runs after it and brings it right back. Cats chase the yarn.", clip: ClipKind.fetch),
+                    new(emoji: "🛠", text: "Fixed in Play: a thrown ball or yarn now stays where it lands instead of popping back next to your pet.", clip: ClipKind.teaser),
                 ],
                 footer: "More breeds, tricks and toys are on the way. Enjoying Deskfloof? Share it with a friend:",
                 footerLink: "https://pet-companion.example"),
@@ -52,9 +50,9 @@ public static class WhatsNew
                 title: "Play time! 🎾",
                 items:
                 [
-                    new(emoji: "🎾", text: "Throw the ball: grab it with the mouse, swing and let go. Your dog runs after it and brings it right back.", clip: ClipKind.Fetch),
-                    new(emoji: "🧶", text: "Cats chase the yarn you drag around — up, down and across your windows.", clip: ClipKind.Yarn),
-                    new(emoji: "😌", text: "Stop playing and your pet keeps going on its own for a bit, then settles down.", clip: ClipKind.CoolDown),
+                    new(emoji: "🎾", text: "Throw the ball: grab it with the mouse, swing and let go. Your dog runs after it and brings it right back.", clip: ClipKind.fetch),
+                    new(emoji: "🧶", text: "Cats chase the yarn you drag around — up, down and across your windows.", clip: ClipKind.teaser),
+                    new(emoji: "😌", text: "Stop playing and your pet keeps going on its own for a bit, then settles down.", clip: ClipKind.solo),
                 ],
                 footer: "This is just the beginning — more breeds, tricks and toys are on the way. Enjoying Deskfloof? Share it with a friend:",
                 footerLink: "https://pet-companion.example"),
@@ -63,21 +61,21 @@ public static class WhatsNew
                 title: "Play fetch! 🎾",
                 items:
                 [
-                    new(emoji: "🎾", text: "Throw the ball: grab it with the mouse, swing and let go. Your dog runs after it across your windows and brings it right back.", clip: ClipKind.Fetch),
-                    new(emoji: "🧶", text: "Cats chase the yarn you drag around — up, down and onto other windows. Swat!", clip: ClipKind.Yarn),
-                    new(emoji: "😌", text: "Stop playing and your pet keeps playing on its own for a bit, then goes back to Chill.", clip: ClipKind.CoolDown),
+                    new(emoji: "🎾", text: "Throw the ball: grab it with the mouse, swing and let go. Your dog runs after it across your windows and brings it right back.", clip: ClipKind.fetch),
+                    new(emoji: "🧶", text: "Cats chase the yarn you drag around — up, down and onto other windows. Swat!", clip: ClipKind.teaser),
+                    new(emoji: "😌", text: "Stop playing and your pet keeps playing on its own for a bit, then goes back to Chill.", clip: ClipKind.solo),
                 ]),
 
             new(version: "0.9.0",
                 title: "Dogs are here! 🐶",
                 items:
                 [
-                    new(emoji: "🐶", text: "Dogs! Pick Cat or Dog at the top of Pet Settings.", clip: ClipKind.AdoptNext),
-                    new(emoji: "🏆", text: "30 breeds: America's top 10 cats and top 10 dogs, plus a few favorites.", clip: ClipKind.AdoptCat),
-                    new(emoji: "😺", text: "Every breed has its own face: eyes, head shape, nose and muzzle.", clip: ClipKind.Sneaky),
-                    new(emoji: "🎭", text: "New little scenes in Chill: almost falls off, knocks things off, chases its tail, sees a ghost… and a very private moment.", clip: ClipKind.Dizzy),
-                    new(emoji: "🎾", text: "New Play: throw the ball and your dog brings it back. Cats chase the yarn you drag around.", clip: ClipKind.BallToss),
-                    new(emoji: "⚡", text: "The settings preview shows how fast your pet walks and runs.", clip: ClipKind.Gallop),
+                    new(emoji: "🐶", text: "Dogs! Pick Cat or Dog at the top of Pet Settings.", clip: ClipKind.species),
+                    new(emoji: "🏆", text: "30 breeds: America's top 10 cats and top 10 dogs, plus a few favorites.", clip: ClipKind.breeds),
+                    new(emoji: "😺", text: "Every breed has its own face: eyes, head shape, nose and muzzle.", clip: ClipKind.faces),
+                    new(emoji: "🎭", text: "New little scenes in Chill: almost falls off, knocks things off, chases its tail, sees a ghost… and a very private moment.", clip: ClipKind.scenes),
+                    new(emoji: "🎾", text: "New Play: throw the ball and your dog brings it back. Cats chase the yarn you drag around.", clip: ClipKind.toys),
+                    new(emoji: "⚡", text: "The settings preview shows how fast your pet walks and runs.", clip: ClipKind.speed),
                 ]),
     ];
 

@@ -31,10 +31,12 @@ public sealed class UpdateService
     {
         var now = clock();
         if (Prefs.getDouble(lastCheckKey) is { } last && now - DateTime.FromBinary((long)last) < TimeSpan.FromDays(1)) return;
-        Prefs.setString(lastCheckKey, now.ToBinary().ToString(System.Globalization.CultureInfo.InvariantCulture));
         try
         {
             var feed = JsonNode.Parse(await http.GetStringAsync(feedURL));
+            // Only a feed that was read counts as a check; one that can't be reached is tried again
+            // at the next launch.
+            Prefs.setString(lastCheckKey, now.ToBinary().ToString(System.Globalization.CultureInfo.InvariantCulture));
             string? version = (string?)feed?["version"], url = (string?)feed?["url"];
             if (version is null || url is null || !AppInfo.isNewer(version, AppInfo.version)) return;
             if (!await askToInstall(version, (string?)feed?["notes"] ?? "")) return;

@@ -88,6 +88,8 @@ public class StartTests
         Prefs.store = new MemoryPrefs();
         var (asked, asks) = await check(null);
         Assert.Equal((1, 0), (asked.Count, asks));
+        (asked, asks) = await check(feed("1.0.0"));
+        Assert.Equal((1, 0), (asked.Count, asks));
         (asked, _) = await check(feed("9.0.0"), () => DateTime.UtcNow.AddHours(20));
         Assert.Empty(asked);
         (asked, asks) = await check(feed("9.0.0"), () => DateTime.UtcNow.AddHours(25));

@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 if ! command -v wine >/dev/null || ! command -v Xvfb >/dev/null; then
-  apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y wine64 wine xvfb
+  apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y wine64 wine xvfb fonts-dejavu-core
 fi
 dotnet publish 002_DeskPetWin -c Release -r win-x64 --self-contained -o out/win
 export WINEPREFIX="${WINEPREFIX:-$HOME/.wine-deskfloof}" WINEDEBUG=-all
@@ -19,6 +19,10 @@ if [ -z "${DISPLAY:-}" ]; then
   trap 'kill $xvfb' EXIT
   sleep 1
 fi
-# The prefix is made once; Mono and Gecko are not needed.
-[ -d "$WINEPREFIX" ] || WINEDLLOVERRIDES="mscoree,mshtml=" wineboot -i
+# The prefix is made once; Mono and Gecko are not needed. Wine has no Segoe UI, the pet's
+# speech-bubble font, so the prefix maps it to a font the host has.
+if [ ! -d "$WINEPREFIX" ]; then
+  WINEDLLOVERRIDES="mscoree,mshtml=" wineboot -i
+  wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v 'Segoe UI' /t REG_SZ /d 'DejaVu Sans' /f
+fi
 wine out/win/Deskfloof.exe

@@ -123,7 +123,7 @@ public sealed partial class PetBrain
 
         public double angle;
 
-        public double alpha;
+        public double alpha = 1;
 
         public bool fading;
 

@@ -26,6 +26,7 @@ public class PetTests
         run(0.5);
         Assert.Equal(PetBrain.Mode.play, brain.mode);
         Assert.True(brain.testToy?.playBall);
+        Assert.True(brain.testToy?.alpha > 0.9);
 
         brain.chill();
         run(0.5);

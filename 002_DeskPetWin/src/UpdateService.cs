@@ -16,15 +16,14 @@ public sealed class UpdateService
 
     const string lastCheckKey = "deskpet.lastUpdateCheck";
     /// <summary>DESKPET_UPDATE_FEED points the check at another feed, such as the stub on this machine.</summary>
-    public readonly string feedURL = Environment.GetEnvironmentVariable("DESKPET_UPDATE_FEED") ?? AppLinks.website + "/update.json";
+    readonly string feedURL = Environment.GetEnvironmentVariable("DESKPET_UPDATE_FEED") ?? AppLinks.website + "/update.json";
     readonly HttpClient http;
     public Func<DateTime> clock = () => DateTime.UtcNow;
 
-    public UpdateService(HttpMessageHandler? handler = null, string? feedURL = null)
+    public UpdateService(HttpMessageHandler? handler = null)
     {
         http = handler is null ? new HttpClient() : new HttpClient(handler);
         http.Timeout = TimeSpan.FromSeconds(30);
-        if (feedURL is not null) this.feedURL = feedURL;
     }
 
     public async Task checkInBackgroundIfDue(Func<string, string, Task<bool>> askToInstall)

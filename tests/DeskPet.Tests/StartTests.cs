@@ -54,7 +54,8 @@ public class StartTests
     static async Task<(List<string> asked, int asks)> check(string? json, Func<DateTime>? clock = null)
     {
         var handler = new Feed(json);
-        var service = new UpdateService(handler, "http://127.0.0.1:9/update.json");
+        Environment.SetEnvironmentVariable("DESKPET_UPDATE_FEED", "http://127.0.0.1:9/update.json");
+        var service = new UpdateService(handler);
         if (clock != null) service.clock = clock;
         int asks = 0;
         await service.checkInBackgroundIfDue((_, _) => { asks++; return Task.FromResult(true); });

@@ -188,7 +188,8 @@ public sealed class PetController
     void updateClickThrough()
     {
         if (captured is not null) return;
-        var p = Win32Desktop.cursor();
+        // The brain read the cursor at the start of this frame.
+        var p = brain.cursor;
         bool toy = overToy(p);
         petWindow.setClickThrough(!(brain.hitRect().contains(p) || (toy && brain.fallingToy is null)));
         toyWindow.setClickThrough(!(toy && brain.fallingToy is not null));

@@ -455,7 +455,7 @@ public sealed class CGContext : IDisposable
             IsAntialias = true, Style = SKPaintStyle.Fill, BlendMode = toSK(st.blend),
             ColorF = toSKF(st.fill, st.alpha),
         };
-        if (st.hasShadow) paint.ImageFilter = shadowFilter();
+        if (st.hasShadow) { using var shadow = shadowFilter(); paint.ImageFilter = shadow; }
         return paint;
     }
     private SKPaint strokePaint()
@@ -467,7 +467,7 @@ public sealed class CGContext : IDisposable
             StrokeCap = toSK(st.cap), StrokeJoin = toSK(st.join),
             ColorF = toSKF(st.stroke, st.alpha),
         };
-        if (st.hasShadow) paint.ImageFilter = shadowFilter();
+        if (st.hasShadow) { using var shadow = shadowFilter(); paint.ImageFilter = shadow; }
         return paint;
     }
 

@@ -847,8 +847,8 @@ public static class CatRenderer
             case CatPose.puff: lift = 0.12; break;
         }
 
-        // The left ear comes first and is drawn behind the head. The right ear is drawn over the
-        // head after the face.
+        // The left ear, at the back of the skull, comes first and is drawn over the head after the
+        // face. The right ear, on the muzzle's side, is drawn behind the head.
         return (ear(-1), ear(1));
     }
 

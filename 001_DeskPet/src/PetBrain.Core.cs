@@ -142,7 +142,7 @@ public sealed partial class PetBrain
 
     private List<Step> approachCursor(bool run)
     {
-        if (surface is Surface s && (homeID != null || onHome))
+        if (surface is Surface s && (homeID == null || onHome))
         {
             // cursor near its own window: walk over on it instead of jumping off
             if (cursor.x > s.minX - 40 && cursor.x < s.maxX + 40 && cursor.y < s.y + 400)

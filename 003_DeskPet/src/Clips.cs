@@ -101,8 +101,8 @@ public static class Clips
         gc.setAlpha(alpha);
         gc.translateBy(feet.x, feet.y);
         // Y is flipped because the renderer draws y-up; squash widens x by the same amount it
-        // flattens y (squash 1.1 gives 0.9 × 1.1), keeping the feet on the line.
-        gc.scaleBy(k * (2 - squash), -k * squash);
+        // flattens y (squash 1.1 gives 1.1 × 0.9), keeping the feet on the line.
+        gc.scaleBy(k * squash, -k * (2 - squash));
         CatRenderer.draw(gc, unit, st);
         gc.restoreGState();
     }

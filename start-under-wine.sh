@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 if ! command -v wine >/dev/null || ! command -v Xvfb >/dev/null; then
   apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y wine64 wine xvfb fonts-dejavu-core
 fi
-dotnet publish 002_DeskPetWin -c Release -r win-x64 --self-contained -o out/win
+dotnet publish DeskPetWin -c Release -r win-x64 --self-contained -o out/win
 export WINEPREFIX="${WINEPREFIX:-$HOME/.wine-deskfloof}" WINEDEBUG=-all
 # Under Wine the .NET runtime's write-xor-execute code mapping ends the process with an internal
 # CLR error within a minute or two of animation; it is a runtime setting for this host only.

@@ -27,7 +27,7 @@ public static class CatRenderer
         // This is the length of the transformed x unit vector. It is floored at 0.5 so a very
         // small or degenerate transform still leaves a visible halo.
         double worldPerPt = G.max(0.5, G.hypot(dev.a, dev.b));
-        double overallScale = profile.breed.shape.scale * (double)profile.size;
+        double overallScale = profile.breed.shape.scale * profile.size;
         // Blur radius for the halo. Example: with worldPerPt 2, shape.scale 1 and size 1.5, the
         // radius is 2.6 × 2 × 1.5 = 7.8.
         double haloWorld = 2.6 * worldPerPt * overallScale;
@@ -50,7 +50,7 @@ public static class CatRenderer
         {
             // The dust goes outside the halo layer and outside drawCat's transforms. It therefore
             // stays at ground level and ignores the body's lift, rotation and spin.
-            double overall = profile.breed.shape.scale * (double)profile.size;
+            double overall = profile.breed.shape.scale * profile.size;
             ctx.saveGState();
             // A negative x scale mirrors the dust along with the cat when it faces left.
             ctx.scaleBy(state.facingRight ? overall : -overall, overall);
@@ -147,11 +147,11 @@ public static class CatRenderer
                 grid.setFillColor(tone.cg);
                 // Each cell is one pixel of the small grid image. Scaling it up later produces the
                 // blocks.
-                grid.fill(new CGRect((double)col, (double)row, 1, 1));
+                grid.fill(new CGRect(col, row, 1, 1));
             }
         }
         // The tuple carries the pet, its state, where its origin sits in ctx space, and its scale.
-        if (cat is (var petp, var cst, var origin, var t))
+        if (cat is (var catProfile, var catState, var origin, var t))
         {
             // cat space drawn into the grid: one grid pixel per block
             grid.saveGState();
@@ -163,7 +163,7 @@ public static class CatRenderer
             grid.scaleBy(t, t);
             // The full draw, halo included, is rasterised at grid resolution, so the cat shows
             // only as coarse blocks.
-            draw(grid, petp, cst);
+            draw(grid, catProfile, catState);
             grid.restoreGState();
         }
         using var img = grid.makeImage();
@@ -268,7 +268,7 @@ public static class CatRenderer
     {
         var sh = profile.breed.shape;
         // The same overall scale used by draw for the halo, so the two stay in step.
-        double overallScale = sh.scale * (double)profile.size;
+        double overallScale = sh.scale * profile.size;
         var L = layout(state, sh);
         var pal = palette(profile);
         // Pattern elements are computed once per frame from the layout and then clipped separately
@@ -386,8 +386,8 @@ public static class CatRenderer
         // Dogs have a separate muzzle part. Cats have none, and their nose and mouth are drawn
         // straight onto the head.
         CGMutablePath? muzPath = dog ? dogMuzzle(L, sh).path(false, 0, false) : null;
-        if (muzPath is { } mzz)
-            earSet.Add((mzz, PartKind.muzzle));
+        if (muzPath is { } muzzle)
+            earSet.Add((muzzle, PartKind.muzzle));
         if (dog && sh.face.jowls)   // jowls sagging below the muzzle
         {
             var muzJow = dogMuzzle(L, sh);
@@ -1373,18 +1373,18 @@ public static class CatRenderer
         double upper = 13 + 2.5 * legLen;                  // upright torso
         // The upright torso's height scales with leg length. Its rotation of −0.3 leans it back
         // onto the haunches.
-        var raisedsec = new Ellipse(new CGPoint(1.5, 9 + upper * 0.62), 9.5 * bodyH, upper, -0.3);   // leans back onto its haunches
+        var upright = new Ellipse(new CGPoint(1.5, 9 + upper * 0.62), 9.5 * bodyH, upper, -0.3);   // leans back onto its haunches
         // A flat haunch pad at ground level. It is not scaled by body height.
         var haunch = new Ellipse(new CGPoint(-1 * bodyLen, 2.8), 7, 2.9, 0);
-        L.bodyParts = [body, raisedsec, haunch];
-        L.stripeParts = [body, raisedsec];
-        var torso = raisedsec.c;
+        L.bodyParts = [body, upright, haunch];
+        L.stripeParts = [body, upright];
+        var torso = upright.c;
         L.farLegs = [CatGeometry.limb(new CGPoint(torso.x + 8, torso.y), new CGPoint(11.5, lw / 2), lw * 0.95)];
         // Both front legs come straight down from the chest to fixed spots on the ground.
         L.nearLegs = [CatGeometry.limb(new CGPoint(torso.x + 4.5, torso.y + 1), new CGPoint(7.5, lw / 2), lw)];
 
         L.headR = 11.5 * sh.headSize;
-        var headPt = raisedsec.point(0, 0.75);
+        var headPt = upright.point(0, 0.75);
         // The head sits on top of the torso's upper edge, raised by half a radius.
         L.head.c = new CGPoint(headPt.x + 2, headPt.y + L.headR * 0.55);
         L.faceShift = new CGVector(L.headR * 0.16, -L.headR * 0.06);

@@ -335,7 +335,7 @@ public sealed partial class PetBrain
                 if (censorRect is { }) censorUntil = now + hold + 3.2;
                 break;
 
-            case Step.knockSpawn when surface is { kind.windowID: { } wid, kind: var wkind2 } es2 && world.frame(wid) is { } ef2:
+            case Step.knockSpawn when surface is { kind.windowID: { } wid } es2 && world.frame(wid) is { } ef2:
                 facingRight = edgeSide > 0;
                 double edge2 = edgeSide > 0 ? ef2.maxX : ef2.minX;
                 // The toy is placed a radius plus 28 in from the window corner on the gag side,
@@ -485,15 +485,15 @@ public sealed partial class PetBrain
         var rest = new List<Step>();
         // A toy resting on another surface is fetched first so adoptToy then finds it on the pet's
         // surface.
-        if (toy is { } dy2 && dy2.detached && !dy2.grabbed && !dy2.inMouth &&
-            dy2.restKind is { } rk2 && world.surface(rk2, dy2.x, 6) is { } flr2 && surface is { } cur2 && !sameSurface(flr2, cur2))
-            rest.Add(new Step.go(new CGPoint(dy2.x, flr2.y), flr2.kind, true)); // walk over to where the disc came to rest
-        if (toy is { } dy3 && dy3.inMouth && surface is { } cur5)
+        if (toy is { } rested && rested.detached && !rested.grabbed && !rested.inMouth &&
+            rested.restKind is { } restKind && world.surface(restKind, rested.x, 6) is { } restSurface && surface is { } cur && !sameSurface(restSurface, cur))
+            rest.Add(new Step.go(new CGPoint(rested.x, restSurface.y), restSurface.kind, true)); // walk over to where the disc came to rest
+        if (toy is { } carried && carried.inMouth && surface is { } standing)
         {
             // A toy still in the mouth is dropped before adoptToy, which ignores toys in the
             // mouth.
-            dropFromMouth(ref dy3, cur5);
-            toy = dy3;
+            dropFromMouth(ref carried, standing);
+            toy = carried;
         }
         rest.Add(new Step.adoptToy());
         rest.AddRange(yarnRounds());

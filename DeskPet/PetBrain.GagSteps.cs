@@ -135,7 +135,7 @@ public sealed partial class PetBrain
         /// Null means no window is linked; it pairs with fallSide and detached for followScreen
         /// toys.
         /// </summary>
-        public System.Nullable<uint> fallWindow;
+        public uint? fallWindow;
 
 
         /// followScreen only: the hit side while parked
@@ -155,7 +155,7 @@ public sealed partial class PetBrain
 
 
         /// ball only: parked surface height
-        public System.Nullable<double> resting;
+        public double? resting;
 
         /// <summary>
         /// It is kept next to resting, the ball's parked surface height.
@@ -170,6 +170,6 @@ public sealed partial class PetBrain
 
 
         /// surface the yarn/fish rests on: window top / dock top / desktop floor
-        public System.Nullable<SurfaceKind> restKind;
+        public SurfaceKind? restKind;
     }
 }

@@ -71,8 +71,8 @@ public sealed partial class PetBrain
                             this.step = null;
                         }
                         break;
-                    case Step.walk(var px, var jumping):
-                        if (moveToward(px, jumping, dt)) { pose = CatPose.stand; this.step = null; }
+                    case Step.walk(var px, var run):
+                        if (moveToward(px, run, dt)) { pose = CatPose.stand; this.step = null; }
                         break;
                     case Step.crouch(var d):
                         pose = CatPose.crouch;
@@ -225,9 +225,8 @@ public sealed partial class PetBrain
                         pose = CatPose.hang;
                         gagPhase = 0;
                         if (hangOffset() is CGVector grip) drawOffset = grip;
-                        double ht = b;
                         // A damped swing from the grab plus a small constant sway.
-                        tilt = G.sin(ht * 3.6) * .2 * G.exp(-ht * 1.1) + G.sin(now * 1.9) * .03;
+                        tilt = G.sin(b * 3.6) * .2 * G.exp(-b * 1.1) + G.sin(now * 1.9) * .03;
                         if (b < 0.7) { mark = GagMark.alarm; overrideExpr(CatExpression.surprised, d: .12); lookOverride = CGVector.zero; }
                         else { mark = GagMark.sweat; overrideExpr(CatExpression.annoyed, d: .12); lookOverride = new CGVector(-edgeSide * .5, .8); }
                         if (b > d) this.step = null;
@@ -339,10 +338,10 @@ public sealed partial class PetBrain
                         if (b > d) this.step = null;
                         break;
                     case Step.chaseTail(var d):
-                        pose = CatPose.chase; double cp = b;
+                        pose = CatPose.chase;
                         // The spin speeds up: angular speed 9 + 5t, so after 2 s the angle is 18 +
                         // 10 = 28 rad.
-                        spinAngle = 9 * cp + 2.5 * cp * cp;
+                        spinAngle = 9 * b + 2.5 * b * b;
                         walkPhase += dt * 20;
                         overrideExpr(CatExpression.surprised, d: .12);
                         if (b > d) { facingRight = G.rnd01() < .5; this.step = null; }

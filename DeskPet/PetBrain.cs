@@ -58,7 +58,6 @@ namespace DeskPet {
         List<Step> plan = new();
         Step? step;
         double stepStart;
-        double stepX;
         public CatPose pose = CatPose.fall;
 
         public List<Heart> hearts = new();
@@ -598,21 +597,21 @@ namespace DeskPet {
             render.look = look > 1 ? lookVec * (G.min(1, look / 120) / look) : CGVector.zero;
             if (lookOverride is { } o) render.look = o;
 
-            double bodyW, bodyH;
+            double headHeight, headX;
             switch (pose) {
-                case CatPose.sit: bodyW = 55; bodyH = 7; break;
+                case CatPose.sit: headHeight = 55; headX = 7; break;
                 case CatPose.sleep: case CatPose.eat: case CatPose.lie: case CatPose.roll:
-                    bodyW = 24; bodyH = 13; break;
-                case CatPose.groom: bodyW = 55; bodyH = 7; break;
-                case CatPose.crouch: bodyW = 40; bodyH = 20; break;
-                case CatPose.held: bodyW = 70; bodyH = 1; break;
-                case CatPose.teeter: bodyW = 44; bodyH = 21; break;
-                case CatPose.hang: bodyW = 51 + 26 * gagPhase; bodyH = 9 + 3 * gagPhase; break;
-                case CatPose.squat: bodyW = 36; bodyH = 17; break;
-                case CatPose.sniff: bodyW = 12; bodyH = 24; break;
-                case CatPose.dig: bodyW = 40; bodyH = 21; break;
-                case CatPose.puff: bodyW = 52; bodyH = 21; break;
-                default: bodyW = 50; bodyH = 19; break;
+                    headHeight = 24; headX = 13; break;
+                case CatPose.groom: headHeight = 55; headX = 7; break;
+                case CatPose.crouch: headHeight = 40; headX = 20; break;
+                case CatPose.held: headHeight = 70; headX = 1; break;
+                case CatPose.teeter: headHeight = 44; headX = 21; break;
+                case CatPose.hang: headHeight = 51 + 26 * gagPhase; headX = 9 + 3 * gagPhase; break;
+                case CatPose.squat: headHeight = 36; headX = 17; break;
+                case CatPose.sniff: headHeight = 12; headX = 24; break;
+                case CatPose.dig: headHeight = 40; headX = 21; break;
+                case CatPose.puff: headHeight = 52; headX = 21; break;
+                default: headHeight = 50; headX = 19; break;
             }
 
             if (step is Step.waitByBowl) render.emptyBowl = true;
@@ -637,7 +636,7 @@ namespace DeskPet {
             }
 
             return new Snapshot(render, ts, scale, bubbleText, hearts, now,
-                                bodyW * scale, bodyH * scale, mark);
+                                headHeight * scale, headX * scale, mark);
         }
     }
 }

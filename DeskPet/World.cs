@@ -60,11 +60,9 @@ public sealed class World
         if (testWindows != null) return; // harness: the stage owns the layout
         int idx = windows.FindIndex(w => w.id == id);
         if (idx < 0) return;
-        CGRect f;
-        CGRect? qf = desktop.windowFrame(id);
         // A window that no longer reports a frame schedules a full poll instead of being dropped
         // here.
-        if (qf is { } q) f = q; else { pollSoon = true; return; }
+        if (desktop.windowFrame(id) is not { } f) { pollSoon = true; return; }
         // An unchanged frame returns early, so surfaces and lastPerchMove stay untouched.
         if (framesByID.TryGetValue(id, out var old) && old == f) return;
         var w = windows[idx]; w.frame = f; windows[idx] = w;

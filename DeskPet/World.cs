@@ -71,14 +71,7 @@ public sealed class World
 
     public void invalidateScreens() { lastStaticRefresh = -1000; }
 
-    public List<Surface> allSurfaces
-    {
-        get
-        {
-            List<Surface> list = [.. windowSurfaces, .. staticSurfaces];
-            return list;
-        }
-    }
+    public List<Surface> allSurfaces => [.. windowSurfaces, .. staticSurfaces];
 
     public CGRect? frame(uint id) => framesByID.TryGetValue(id, out var f) ? f : null;
 
@@ -133,7 +126,7 @@ public sealed class World
 
     public TrackedWindow? windowContaining(CGPoint p)
     {
-        foreach (var w in windows) { var f = w.frame; if (f.contains(p)) return w; }
+        foreach (var w in windows) if (w.frame.contains(p)) return w;
         return null;
     }
 
@@ -263,8 +256,7 @@ public sealed class World
         // When the band is empty, for example a surface wholly near an edge, the whole surface is
         // used.
         if (lo >= hi) return [(s.minX, s.maxX)];
-        var r = new List<(double, double)> { (lo, hi) };
-        return r.Count > 0 ? r : [(s.minX, s.maxX)];
+        return [(lo, hi)];
     }
 
     public double pickX(Surface s, double near)
@@ -312,8 +304,8 @@ public sealed class World
                 if (o.minY > top + 24 || o.maxY < top - 2) continue;
                 segments = subtract(segments, o.minX - 4, o.maxX + 4);
             }
-            foreach (var seg in segments)
-                if (seg.Item2 - seg.Item1 >= 50) result.Add(new Surface(SurfaceKind.window(w.id), top, seg.Item1, seg.Item2));
+            foreach (var (lo, hi) in segments)
+                if (hi - lo >= 50) result.Add(new Surface(SurfaceKind.window(w.id), top, lo, hi));
         }
         return result;
     }

@@ -73,10 +73,10 @@ public sealed partial class App : Avalonia.Application
 
         AboutPanel.showWhatsNew = showWhatsNew;
         var current = AppInfo.version;
-        if (WhatsNew.shouldShow(Prefs.getString("deskpet.lastSeenVersion"), current, store.isFirstLaunch))
+        if (WhatsNew.shouldShow(Prefs.getString(WhatsNew.lastSeenKey), current, store.isFirstLaunch))
             DispatcherTimer.RunOnce(showWhatsNew, TimeSpan.FromSeconds(1.2));
         // A "dev" build never records itself, so a later real version still counts as unseen.
-        if (current != "dev") Prefs.setString("deskpet.lastSeenVersion", current);
+        if (current != "dev") Prefs.setString(WhatsNew.lastSeenKey, current);
 
         // Once per launch, quietly, when a check is due.
         DispatcherTimer.RunOnce(() => UpdateService.shared

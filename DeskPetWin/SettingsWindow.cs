@@ -213,7 +213,7 @@ public sealed class SettingsWindow : Window
         content.Children.Add(personalitySection());
         content.Children.Add(behaviorSection());
 
-        var scroll = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        var scroll = new ScrollViewer { Content = content, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
 
         var done = new Button
         {

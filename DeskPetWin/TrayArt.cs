@@ -13,7 +13,7 @@ public static class TrayArt
     {
         // The stream can be disposed on return because the Bitmap decodes the PNG as it is
         // constructed.
-        using var ms = new System.IO.MemoryStream(AppIcon.png(64));
+        using var ms = new MemoryStream(AppIcon.png(64));
         return new WindowIcon(new Bitmap(ms));
     }
 }

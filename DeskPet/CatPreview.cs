@@ -40,7 +40,7 @@ namespace DeskPet
             // matches no numbered case and shows the last line; tip(-1) shows "Change my look…".
             // Energy bands for walk and run: below .25, below .5, below .8, then the rest; energy
             // .6 walks "brisk". A name that is empty after trimming asks for a name instead.
-            var text = (PreviewThought t) => t switch
+            return this switch
             {
                 hello            => $"Hi! I'm {p.displayName} 👋",
                 walk             => en < .25 ? "A slow stroll… 🐢" : en < .5 ? "A relaxed stroll 🐾" : en < .8 ? "A brisk walk! 🐾" : "A very brisk walk! 💨",
@@ -65,10 +65,9 @@ namespace DeskPet
                     4 => "Feed me when my bowl is empty 🍗",
                     _ => "Change my look on the right 👉"
                 },
+                // Any subtype not matched in the switch yields an empty string.
                 _ => ""
             };
-            // Any subtype not matched in the switch yields an empty string.
-            return text(this);
         }
     }
 

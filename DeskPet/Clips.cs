@@ -75,8 +75,8 @@ public static class Clips
     public static void caption(CGContext gc, string text, CGSize size)
     {
         TextLayout l = TextLayout.make(text, 12, TextWeight.semibold, size.width);
-        CGSize text2 = new(l.width, l.height);
-        CGRect pill = new(12, 10, text2.width + 16, text2.height + 8);
+        CGSize textSize = new(l.width, l.height);
+        CGRect pill = new(12, 10, textSize.width + 16, textSize.height + 8);
         fill(gc, CGMutablePath.roundedRect(pill, pill.height / 2, pill.height / 2), CGColor.gray(1, 0.8));
         drawText(gc, l, new CGPoint(pill.midX, pill.midY), CGColor.gray(0.2), 1);
     }
@@ -278,10 +278,10 @@ public static class Clips
         CGRect pill = new(size.width / 2 - 85, 12, 170, 30);
         fill(gc, CGMutablePath.roundedRect(pill, 15, 15), CGColor.gray(1, 0.85));
         const double seg = 82;
-        double thumb2 = ease(lt / 0.3);
+        double slide = ease(lt / 0.3);
         // The thumb slides 82 px across the 170 px pill: from the left edge toward Dog, or from
         // the right back toward Cat.
-        double x = isDog ? pill.minX + 3 + thumb2 * seg : pill.minX + 85 - thumb2 * seg;
+        double x = isDog ? pill.minX + 3 + slide * seg : pill.minX + 85 - slide * seg;
         // The very first frames hold the thumb on Cat so it does not slide in from the Dog side.
         CGRect thumb = new(t < 0.3 ? pill.minX + 3 : x, pill.minY + 3, seg, 24);
         fill(gc, CGMutablePath.roundedRect(thumb, 12, 12), accentColor);
@@ -297,7 +297,7 @@ public static class Clips
         Breed[] cast = { Breed.maineCoon, Breed.husky, Breed.abyssinian, Breed.pug, Breed.siamese, Breed.labrador, Breed.persian, Breed.beagle, Breed.bengal, Breed.golden, Breed.british, Breed.corgi, Breed.ragdoll, Breed.germanShepherd, Breed.siberian, Breed.dachshund };
         const double spacing = 108, speed = 52;
         double loop = size.width + spacing;
-        double ground2 = ground(size);
+        double groundY = ground(size);
         // Enough walkers to fill the width plus one spacing; each wraps around the loop
         // independently.
         int slots = (int)G.ceil(loop / spacing);
@@ -318,7 +318,7 @@ public static class Clips
                 phase = t * 8.5 + i,
                 look = new CGVector(0.4, 0)
             };
-            pet(gc, p, st, new CGPoint(x, ground2), 1 / G.max(1, p.breed.shape.scale));
+            pet(gc, p, st, new CGPoint(x, groundY), 1 / G.max(1, p.breed.shape.scale));
         }
         caption(gc, "15 cats · 15 dogs", size);
     }
@@ -329,9 +329,9 @@ public static class Clips
     {
         // Same offscreen window trick: a plain gradient behind the close-ups.
         backdrop(gc, size, new CGRect(-100, size.height + 100, 10, 10));
-        Breed[] che = { Breed.siamese, Breed.persian, Breed.pug, Breed.british, Breed.poodle, Breed.golden };
+        Breed[] cast = { Breed.siamese, Breed.persian, Breed.pug, Breed.british, Breed.poodle, Breed.golden };
         // Each breed gets an equal slice of the clip, 1 s for six faces.
-        double per = duration(ClipKind.faces) / che.Length;
+        double per = duration(ClipKind.faces) / cast.Length;
         void portrait(Breed b, double lt, double alpha)
         {
             PetProfile p = breed(b);
@@ -350,27 +350,27 @@ public static class Clips
             pet(gc, p, st, new CGPoint(size.width / 2 - head.x * f, size.height * 0.5 + head.y * f), k, alpha);
         }
         // Clamped so t equal to the full duration still picks the last face.
-        int i = G.min(che.Length - 1, (int)(t / per));
-        double lt2 = t - i * per;
-        PetProfile cur = breed(che[i]);
+        int i = G.min(cast.Length - 1, (int)(t / per));
+        double chapterTime = t - i * per;
+        PetProfile cur = breed(cast[i]);
 
         // Quick cross-fade into the next chapter so the montage never goes blank.
         const double fade = 0.25;
-        int prev = (i + che.Length - 1) % che.Length;
+        int prev = (i + cast.Length - 1) % cast.Length;
         // The previous portrait stays underneath while the new one fades in, except at the very
         // start where there is no previous one.
-        if (lt2 < fade && t > fade)
+        if (chapterTime < fade && t > fade)
         {
             // The previous face continues past its own chapter length so its zoom does not jump.
-            portrait(che[prev], per + lt2, 1);
+            portrait(cast[prev], per + chapterTime, 1);
         }
-        double a2 = G.min(1, lt2 / fade);
-        portrait(che[i], lt2, a2);
+        double fadeIn = G.min(1, chapterTime / fade);
+        portrait(cast[i], chapterTime, fadeIn);
         TextLayout name = TextLayout.make(cur.breed.title, 13, TextWeight.semibold, size.width);
         CGSize ns = new(name.width, name.height);
         CGRect plaque = new(size.width / 2 - ns.width / 2 - 10, size.height - ns.height - 18, ns.width + 20, ns.height + 8);
-        fill(gc, CGMutablePath.roundedRect(plaque, plaque.height / 2, plaque.height / 2), CGColor.gray(1, 0.9 * a2));
-        drawText(gc, name, new CGPoint(plaque.midX, plaque.midY), CGColor.gray(0.15), a2);
+        fill(gc, CGMutablePath.roundedRect(plaque, plaque.height / 2, plaque.height / 2), CGColor.gray(1, 0.9 * fadeIn));
+        drawText(gc, name, new CGPoint(plaque.midX, plaque.midY), CGColor.gray(0.15), fadeIn);
     }
 
     // — 4: Scenes —
@@ -508,7 +508,7 @@ public static class Clips
     public static void toys(CGContext gc, CGSize size, double t, PetProfile profile)
     {
         backdrop(gc, size);
-        double ground2 = ground(size);
+        double groundY = ground(size);
         PetProfile dog = profile.species == Species.dog ? profile : breed(Breed.labrador);
         ToyKind kind = ToyKind.tennis;
         double k = 1.3 / G.max(1, dog.breed.shape.scale);
@@ -516,8 +516,8 @@ public static class Clips
         double petX = size.width * 0.30;
         double restX = size.width * 0.58;
         CatRenderState st = new() { time = t, look = new CGVector(0.8, -0.3) };
-        CGPoint feet = new(petX, ground2);
-        CGPoint toyAt = new(restX, ground2);
+        CGPoint feet = new(petX, groundY);
+        CGPoint toyAt = new(restX, groundY);
         double roll = 0;
 
         if (t < 1.0)
@@ -541,17 +541,17 @@ public static class Clips
             st.pose = CatPose.jump;
             st.tilt = 0.35 - 0.7 * u;
             // A parabolic hop 176 px high at mid-flight, landing just short of the ball.
-            feet = new CGPoint(petX + (restX - 22 - petX) * u, ground2 - 176 * u * (1 - u));
+            feet = new CGPoint(petX + (restX - 22 - petX) * u, groundY - 176 * u * (1 - u));
         }
         else
         {
             double d = t - 2.3;
-            feet = new CGPoint(restX - 22, ground2);
+            feet = new CGPoint(restX - 22, groundY);
             st.pose = d < 0.5 ? CatPose.sit : CatPose.sit;
             st.expression = CatExpression.happy;
             // After the pounce the ball rolls on with decaying speed, bouncing lower each time.
             toyAt.x = restX + 150 * (1 - G.exp(-2.2 * d)); // rolling forward
-            toyAt.y = ground2 - 26 * G.abs(G.sin(d * 6.5)) * G.exp(-2.2 * d);
+            toyAt.y = groundY - 26 * G.abs(G.sin(d * 6.5)) * G.exp(-2.2 * d);
             roll = -8 - 9 * (1 - G.exp(-2.2 * d));
         }
         pet(gc, dog, st, feet, k);
@@ -564,7 +564,7 @@ public static class Clips
     public static void speed(CGContext gc, CGSize size, double t, PetProfile profile)
     {
         backdrop(gc, size);
-        double ground2 = ground(size);
+        double groundY = ground(size);
         double omega = 2 * Math.PI / duration(ClipKind.speed);
         // Goes 0 → 1 → 0 over one clip length, so the slider ends where it began and the clip
         // loops.
@@ -582,12 +582,12 @@ public static class Clips
         // Dash phase moves with the same distance as the legs, giving the floor a matching scroll
         // under a stationary dog.
         double dashPhase = (220 * t + 220 * distance) * k / 1.25 * 0.35;
-        strokeDashed(gc, new CGPoint(30, ground2 - 1), new CGPoint(size.width - 30, ground2 - 1),
+        strokeDashed(gc, new CGPoint(30, groundY - 1), new CGPoint(size.width - 30, groundY - 1),
             CGColor.gray(0.55), 2, new double[] { 14, 10 }, dashPhase);
         // Phase is wrapped to keep the argument small while staying a whole number of cycles (200π
         // = 100 turns).
         CatRenderState st = new() { pose = CatPose.chase, time = t, phase = phase % (200 * Math.PI), look = new CGVector(0.5, 0) };
-        pet(gc, p, st, new CGPoint(size.width / 2, ground2), k);
+        pet(gc, p, st, new CGPoint(size.width / 2, groundY), k);
 
         // Energy slider: turtle -> lightning.
         CGRect track = new(size.width / 2 - 90, 30, 180, 5);
@@ -975,11 +975,11 @@ public static class Clips
     public static void stretch(CGContext gc, CGSize size, double t, PetProfile profile)
     {
         backdrop(gc, size);
-        double ground2 = ground(size);
+        double groundY = ground(size);
         PetProfile p = profile;
         p.size = 1;
         double k = 1.35 / G.max(1, p.breed.shape.scale);
-        CGPoint feet = new(size.width * 0.44, ground2);
+        CGPoint feet = new(size.width * 0.44, groundY);
         CatRenderState st = new() { time = t, facingRight = true };
         if (t < 1.0)
         {
@@ -1024,16 +1024,16 @@ public static class Clips
     public static void solo(CGContext gc, CGSize size, double t, PetProfile profile)
     {
         backdrop(gc, size);
-        double ground2 = ground(size);
+        double groundY = ground(size);
         PetProfile p = profile;
         p.size = 1;
         // Dogs play with a ball, cats with yarn.
         ToyKind kind = p.species == Species.dog ? ToyKind.tennis : ToyKind.yarn;
         double k = 1.35 / G.max(1, p.breed.shape.scale);
         double f = unit(p, k);
-        CGPoint feet = new(size.width * 0.45, ground2);
+        CGPoint feet = new(size.width * 0.45, groundY);
         CatRenderState st = new() { time = t, facingRight = true };
-        CGPoint toyAt = new(feet.x + 30 * f, ground2);
+        CGPoint toyAt = new(feet.x + 30 * f, groundY);
         double alpha = 1;
         if (t < 1.4)
         {
@@ -1056,7 +1056,7 @@ public static class Clips
             double arc = G.sin(Math.PI * u);
             // The toy rises and falls once over the roll, with a small jiggle scaled by the same
             // arc.
-            toyAt = new CGPoint(feet.x + 8 * f, ground2 - (4 + 24 * arc) * f - 2 * f * G.sin(t * 9) * arc);
+            toyAt = new CGPoint(feet.x + 8 * f, groundY - (4 + 24 * arc) * f - 2 * f * G.sin(t * 9) * arc);
         }
         else if (t < 3.6)
         {

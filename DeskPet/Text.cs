@@ -38,19 +38,7 @@ public static class Fonts
         return f;
     }
 
-    public static SKTypeface emoji
-    {
-        get
-        {
-            var e = emojiFace;
-            if (e is null)
-            {
-                e = SKTypeface.FromFamilyName(emojiFamily) ?? SKTypeface.Default;
-                emojiFace = e;
-            }
-            return e;
-        }
-    }
+    public static SKTypeface emoji => emojiFace ??= SKTypeface.FromFamilyName(emojiFamily) ?? SKTypeface.Default;
 
     /// Find a typeface that carries `cp`. Used for per-run fallback so a line
     /// mixing ASCII, 🐱, and ☕ still sizes & wraps as a whole.

@@ -162,13 +162,13 @@ public sealed partial class PetBrain
                 else step = null;
                 break;
 
-            case Step.leap(double size):
+            case Step.leap(double height):
             {
                 // Apply any drawing offset to the real position before leaving the ground.
                 commitOffset();
-                // Launch speed follows v = sqrt(2gh) with 2g = 5200; size below 40 is raised to
-                // 40, e.g. size 100 gives about 721.
-                double speed = Math.Sqrt(5200 * Math.Max(40, size));
+                // Launch speed follows v = sqrt(2gh) with 2g = 5200; a height below 40 is raised to
+                // 40, e.g. height 100 gives about 721.
+                double speed = Math.Sqrt(5200 * Math.Max(40, height));
                 phys = Phys.airborne;
                 // Horizontal speed aims at the cursor at twice the gap, capped at 250 either way.
                 vel = new CGVector(G.clamp((cursor.x - pos.x) * 2, -250, 250), speed);
@@ -248,12 +248,12 @@ public sealed partial class PetBrain
                 toy = te;
                 break;
 
-            case Step.adoptToy when surface is { } st2:
+            case Step.adoptToy when surface is { } cur:
                 // A detached toy that rests off this surface (not at its height within 3, or
                 // beyond its ends by more than a radius) fades instead of being taken back.
                 if (toy is { fading: false, detached: true, grabbed: false, inMouth: false } ta &&
-                    (ta.resting is null || !(Math.Abs(ta.y - st2.y) < 3) ||
-                     !(ta.x > st2.minX - toyRadius) || !(ta.x < st2.maxX + toyRadius)))
+                    (ta.resting is null || !(Math.Abs(ta.y - cur.y) < 3) ||
+                     !(ta.x > cur.minX - toyRadius) || !(ta.x < cur.maxX + toyRadius)))
                 {
                     ta.fading = true;                 // one that came to rest elsewhere just fades away
                     ta.playBall = false;
@@ -269,17 +269,17 @@ public sealed partial class PetBrain
                     tr.detached = false;
                     tr.resting = null;
                     tr.restKind = null;
-                    tr.baseY = st2.y;
+                    tr.baseY = cur.y;
                     tr.h = 0;
                     tr.vx *= 0.3;
                     tr.vh = 0;
-                    tr.x = G.clamp(tr.x, st2.minX + toyRadius, st2.maxX - toyRadius);
+                    tr.x = G.clamp(tr.x, cur.minX + toyRadius, cur.maxX - toyRadius);
                     tr.playBall = false;
                     toy = tr;
                 }
                 else if (toy is not { fading: false })
                     toy = new Toy(toyKind, G.clamp(pos.x + (facingRight ? 34 : -34) * scale,
-                        st2.minX + toyRadius, st2.maxX - toyRadius), st2.y, 40 * scale);
+                        cur.minX + toyRadius, cur.maxX - toyRadius), cur.y, 40 * scale);
                 else if (toy is { } tk)
                 {
                     tk.playBall = false;
@@ -335,12 +335,12 @@ public sealed partial class PetBrain
                 if (censorRect is { }) censorUntil = now + hold + 3.2;
                 break;
 
-            case Step.knockSpawn when surface is { kind.windowID: { } wid } es2 && world.frame(wid) is { } ef2:
+            case Step.knockSpawn when surface is { kind.windowID: { } wid } es && world.frame(wid) is { } ef:
                 facingRight = edgeSide > 0;
-                double edge2 = edgeSide > 0 ? ef2.maxX : ef2.minX;
+                double edge2 = edgeSide > 0 ? ef.maxX : ef.minX;
                 // The toy is placed a radius plus 28 in from the window corner on the gag side,
                 // set to fall off that side.
-                toy = new Toy(toyKind, edge2 - edgeSide * (toyRadius + 28), es2.y, 40 * scale)
+                toy = new Toy(toyKind, edge2 - edgeSide * (toyRadius + 28), es.y, 40 * scale)
                     { fallWindow = wid, fallSide = edgeSide, trail = -edgeSide };
                 break;
 

@@ -176,11 +176,11 @@ public sealed partial class PetBrain
                     // The thrown window is ignored for 0.4 s so the fall doesn't land straight
                     // back on it.
                     ignoredWindow = w; ignoreUntil = now + 0.4;
-                    var vv = d * (1 / dtt);
+                    var windowVel = d * (1 / dtt);
                     // The pet inherits 20% of the window's velocity plus 180 px/s of lift, and
                     // never less lift than that. A window moving 2000 px/s upward gives dy = 400 +
                     // 180 = 580.
-                    startFall(new CGVector(vv.dx * 0.2, G.max(0, vv.dy * 0.2) + 180), true);
+                    startFall(new CGVector(windowVel.dx * 0.2, G.max(0, windowVel.dy * 0.2) + 180), true);
                     return;
                 }
                 pos.x += d.dx; pos.y += d.dy;
@@ -320,8 +320,7 @@ public sealed partial class PetBrain
 
     private List<Step> fallReaction()
     {
-        var t = traits;
-        if (t.energy > 0.7) { return [new Step.shake(), new Step.say(line(["Again! 😸", "Wheee! That was fun!"], ["Again! 🐶", "Wheee! That was fun!"]), 2.5)]; }
+        if (traits.energy > 0.7) { return [new Step.shake(), new Step.say(line(["Again! 😸", "Wheee! That was fun!"], ["Again! 🐶", "Wheee! That was fun!"]), 2.5)]; }
         return [new Step.shake(), new Step.sit(G.rnd(2, 4))];
     }
 
@@ -363,8 +362,7 @@ public sealed partial class PetBrain
 
     private void updateJump()
     {
-        if (jumpArc is not JumpArc j0) { startFall(); return; }
-        var j = j0;
+        if (jumpArc is not JumpArc j) { startFall(); return; }
         var to = j.p1;
         // The target height follows the destination window's current top, so a window that moves
         // mid-jump still gets landed on.
@@ -438,10 +436,10 @@ public sealed partial class PetBrain
     }
 
     /// <summary>
-    /// Below 150 px the crouch is a fixed 0.35 s. Above that it rises by 1 s per 650 px, so h = 475
-    /// gives 1.4 s, and it is capped at 1.6 s from h ≈ 605.
+    /// Below 150 px the crouch is a fixed 0.35 s. Above that it rises by 1 s per 650 px, so 475
+    /// gives 1.4 s, and it is capped at 1.6 s from about 605.
     /// </summary>
-    private double crouchTime(double height) { var h = height; if (h < 150) { return 0.35; } return G.min(1.6, 0.9 + (h - 150) / 650); }
+    private double crouchTime(double height) { if (height < 150) { return 0.35; } return G.min(1.6, 0.9 + (height - 150) / 650); }
 
     private void interject(List<Step> steps, Step resume)
     {

@@ -130,10 +130,10 @@ public sealed partial class PetBrain
         // The stroll target is pulled into the nearest preferred range only when it lands outside
         // all of them. With no ranges it stays where it was, then it is kept 10 px in from each
         // end of the surface.
-        if (!ranges.Any(r => x >= r.Item1 && x <= r.Item2) && ranges.Count > 0)
+        if (!ranges.Any(r => x >= r.lo && x <= r.hi) && ranges.Count > 0)
         {
-            var nearest = ranges.MinBy(r => G.abs(G.clamp(x, r.Item1, r.Item2) - x));
-            x = G.clamp(x, nearest.Item1, nearest.Item2);
+            var nearest = ranges.MinBy(r => G.abs(G.clamp(x, r.lo, r.hi) - x));
+            x = G.clamp(x, nearest.lo, nearest.hi);
         }
         return new Step.walk(G.clamp(x, s.minX + 10, s.maxX - 10), false);
     }
@@ -235,7 +235,7 @@ public sealed partial class PetBrain
     {
         try
         {
-            if (!dragging) { onTap?.Invoke(); return; }   // click = pet the cat
+            if (!dragging) { onTap?.Invoke(); return; }   // a click without a drag is a tap
             var v = dragVel;
             // A release more than 80 ms after the last drag event counts as a drop, not a throw.
             if (Clock.realNow() - lastDragTime > 0.08) v = CGVector.zero;   // had stopped before release

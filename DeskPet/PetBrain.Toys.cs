@@ -120,13 +120,13 @@ public sealed partial class PetBrain
     private void teaserTick(double dt, Step current)
     {
         if (surface is not Surface cur || toy is not Toy t) return;
-        var awayDir = facingRight ? 1.0 : -1.0;
+        var dir = facingRight ? 1.0 : -1.0;
 
         if (t.grabbed)
         {
             var tc = toyCenter ?? cursor;
             chaseGoal(tc, current, dt);
-            var mouth = new CGPoint(pos.x + awayDir * 18 * scale, pos.y + 14 * scale);
+            var mouth = new CGPoint(pos.x + dir * 18 * scale, pos.y + 14 * scale);
             // Bats only when the dangled toy is close to the mouth and the pet isn't jumping, at
             // most once every 1.2 s.
             if (tc.dist(mouth) < 24 * scale && now - lastSwipe > 1.2 && phys == Phys.grounded)
@@ -223,8 +223,7 @@ public sealed partial class PetBrain
 
     private void updateToy(double dt)
     {
-        if (toy is not Toy t0) return;
-        var t = t0;
+        if (toy is not Toy t) return;
         if (t.fading)
         {
             // Fades to nothing over 0.8 s, then the toy is removed.
@@ -353,8 +352,8 @@ public sealed partial class PetBrain
     {
         var state = new CatRenderState { pose = pose, phase = walkPhase, time = now % 10000, tilt = tilt };
         var shape = profile.breed.shape;
-        var face = CatRenderer.dogMuzzle(CatRenderer.layout(state, shape), shape);
-        var local = new CGPoint(face.c.x + face.rx * 0.35, face.c.y - face.ry * 0.95);
+        var muzzle = CatRenderer.dogMuzzle(CatRenderer.layout(state, shape), shape);
+        var local = new CGPoint(muzzle.c.x + muzzle.rx * 0.35, muzzle.c.y - muzzle.ry * 0.95);
         var dir = facingRight ? 1.0 : -1;
         var v = visualPos;
         // Mirrors the muzzle offset for the facing side; y is lowered by the toy radius so the

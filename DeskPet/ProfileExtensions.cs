@@ -473,7 +473,7 @@ public static class ProfileExtensions
     /// </summary>
     extension(Personality p)
     {
-        /// <summary>Nap length in minutes, from 5 to 15 — shorter when drowsier.</summary>
+        /// <summary>Minutes away before a nap, from 5 to 15 — sooner when drowsier.</summary>
         public int napMinutes =>
             (int) ((300.0 + (1.0 - p.sleepiness) * 600.0) / 60.0);
 
@@ -482,12 +482,12 @@ public static class ProfileExtensions
         {
             get
             {
-                // Despite the name, this value is in minutes: 4 h minus up to 3 h for appetite.
-                // Appetite 0 gives 240, 0.5 gives 150, and 1 gives 60.
-                var hours = (int) ((4.0 - 3.0 * p.appetite) * 60);
+                // Minutes: 4 h minus up to 3 h for appetite. Appetite 0 gives 240, 0.5 gives 150,
+                // and 1 gives 60.
+                var minutes = (int) ((4.0 - 3.0 * p.appetite) * 60);
                 // Whole hours print without a decimal, so 240 becomes "4 h" and 150 becomes "2.5
                 // h". Invariant culture keeps the decimal point a dot whatever the user's locale.
-                return hours % 60 == 0 ? $"{hours / 60} h" : (hours / 60.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " h";
+                return minutes % 60 == 0 ? $"{minutes / 60} h" : (minutes / 60.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " h";
             }
         }
     }

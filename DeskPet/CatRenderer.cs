@@ -50,10 +50,9 @@ public static class CatRenderer
         {
             // The dust goes outside the halo layer and outside drawCat's transforms. It therefore
             // stays at ground level and ignores the body's lift, rotation and spin.
-            double overall = profile.breed.shape.scale * profile.size;
             ctx.saveGState();
             // A negative x scale mirrors the dust along with the cat when it faces left.
-            ctx.scaleBy(state.facingRight ? overall : -overall, overall);
+            ctx.scaleBy(state.facingRight ? overallScale : -overallScale, overallScale);
             drawDust(ctx, state.pose == CatPose.dig, state.time, profile.breed.shape);
             ctx.restoreGState();
         }
@@ -2550,9 +2549,8 @@ public static class CatRenderer
             {
                 for (int i = 0; i < 2; i++)
                 {
-                    double k = i;
-                    ctx.move(new CGPoint(fc.x + side * r * 0.32, noseY - r * 0.05 - k * r * 0.09));
-                    ctx.addLine(new CGPoint(fc.x + side * r * 1.28, noseY + r * 0.06 - k * r * 0.2));
+                    ctx.move(new CGPoint(fc.x + side * r * 0.32, noseY - r * 0.05 - i * r * 0.09));
+                    ctx.addLine(new CGPoint(fc.x + side * r * 1.28, noseY + r * 0.06 - i * r * 0.2));
                 }
             }
             // All four whiskers share one path. The early return keeps hairless-only wrinkles off

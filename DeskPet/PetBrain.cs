@@ -83,8 +83,7 @@ namespace DeskPet {
         /// <summary>The censor box's life: it grows in over 0.2s.</summary>
         public CensorBox? censorBox {
             get {
-                var r = censorRect;
-                if (r is not { } rect) return null;
+                if (censorRect is not { } rect) return null;
                 // The box scales in over 0.2s from birth, then fades over 0.5s once censorUntil
                 // passes; censorUntil starts at infinity, so there is no fade until it is set.
                 double grow = G.min(1, (now - censorBorn) / 0.2);
@@ -272,11 +271,10 @@ namespace DeskPet {
             lastToyAction = now;
         }
         public void releaseToy(CGPoint at, CGVector velocity) {
-            if (toy is not { grabbed: true } tIn) return;
+            if (toy is not { grabbed: true } t) return;
             // Throw speed is capped: at 4400 units/s the factor is 0.5, so the launch keeps 0.9 ×
             // 0.5 of the drag velocity; below 2200 the factor is 1.
             double speed = G.min(1, 2200 / G.max(1, velocity.length));
-            var t = tIn;
             t.grabbed = false;
             t.x = at.x; t.y = at.y - toyRadius;
             t.vx = velocity.dx * 0.9 * speed;
@@ -291,8 +289,7 @@ namespace DeskPet {
 
         public FallingToy? fallingToy {
             get {
-                var t = toy;
-                if (t is not { detached: true } td) return null;
+                if (toy is not { detached: true } td) return null;
                 return new(td.kind, new CGPoint(td.x, td.y), td.angle, td.alpha, td.trail);
             }
         }

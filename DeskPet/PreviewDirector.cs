@@ -365,9 +365,8 @@ namespace DeskPet
 
         public string visibleThought(PetProfile p, double now)
         {
-            var current = thought;
-            if (current == null || !(thoughtAlpha(now) > 0.05)) { return null; }
-            return current.text(p);
+            if (thought == null || !(thoughtAlpha(now) > 0.05)) { return null; }
+            return thought.text(p);
         }
 
         private double thoughtAlpha(double now)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using SkiaSharp;
 
 namespace DeskPet;
@@ -166,19 +165,18 @@ public static class Clips
 
     public static void cursor(CGContext gc, CGPoint at, bool pressed)
     {
-        CGPoint o = at;
         CGMutablePath path = new();
         CGPoint[] pts =
         {
             new(0, 0), new(0, 17), new(4.5, 13), new(7.5, 20), new(10, 19), new(7, 12.5), new(12.5, 12.5)
         };
-        path.addLines(pts.Select(q => new CGPoint(o.x + q.x, o.y + q.y)).ToList());
+        path.addLines(pts.Select(q => new CGPoint(at.x + q.x, at.y + q.y)).ToList());
         path.closeSubpath();
         if (pressed)
         {
             CGColor c = accentColor;
             c.a = 0.55;
-            stroke(gc, CGMutablePath.ellipse(new CGRect(o.x - 14, o.y - 14, 28, 28)), c, 2);
+            stroke(gc, CGMutablePath.ellipse(new CGRect(at.x - 14, at.y - 14, 28, 28)), c, 2);
         }
         fill(gc, path, white);
         stroke(gc, path, black, 1.2);
@@ -190,12 +188,12 @@ public static class Clips
     public static CGPoint mouth(PetProfile p, CatRenderState st, CGPoint feet, double k)
     {
         BreedShape sh = p.breed.shape;
-        Ellipse mz = CatRenderer.dogMuzzle(CatRenderer.layout(st, sh), sh);
+        Ellipse muzzle = CatRenderer.dogMuzzle(CatRenderer.layout(st, sh), sh);
         double f = unit(p, k);
         double s = st.facingRight ? 1 : -1;
         return new CGPoint(
-            feet.x + s * (mz.c.x + mz.rx * 0.35) * f,
-            feet.y - (mz.c.y - mz.ry * 0.95) * f + 6.5 * f);
+            feet.x + s * (muzzle.c.x + muzzle.rx * 0.35) * f,
+            feet.y - (muzzle.c.y - muzzle.ry * 0.95) * f + 6.5 * f);
     }
 
     /// <summary>A point a <paramref name="u"/> fraction of the way along a small arc (jumps).</summary>
@@ -212,9 +210,8 @@ public static class Clips
     /// <summary>The other species, keeping size and coat.</summary>
     public static PetProfile other(PetProfile p)
     {
-        PetProfile q = p;
-        q.switchSpecies(p.species == Species.cat ? Species.dog : Species.cat);
-        return q;
+        p.switchSpecies(p.species == Species.cat ? Species.dog : Species.cat);
+        return p;
     }
 
     /// <summary>A breed with its default coat, sized for a clip.</summary>
@@ -387,8 +384,8 @@ public static class Clips
             case 0:
                 {
                     backdrop(gc, size);
-                    PetProfile su = breed(Breed.shiba);
-                    double k = 1.4 / G.max(1, su.breed.shape.scale);
+                    PetProfile shiba = breed(Breed.shiba);
+                    double k = 1.4 / G.max(1, shiba.breed.shape.scale);
                     CGPoint feet = new(size.width / 2, floor);
                     CatRenderState st = new() { time = t };
                     if (lt < 1.7)
@@ -399,15 +396,15 @@ public static class Clips
                         // Spin accelerates with time, so the dog gets dizzier the longer it
                         // chases.
                         st.spin = 9 * lt + 2.5 * lt * lt;
-                        pet(gc, su, st, feet, k);
+                        pet(gc, shiba, st, feet, k);
                     }
                     else
                     {
                         st.pose = CatPose.dizzy;
                         st.phase = 1;
                         st.expression = CatExpression.dizzy;
-                        pet(gc, su, st, feet, k);
-                        mark(gc, GagMark.stars, su, st, feet, k, t);
+                        pet(gc, shiba, st, feet, k);
+                        mark(gc, GagMark.stars, shiba, st, feet, k, t);
                     }
                     caption(gc, "Chases its tail", size);
                     return;

@@ -1,5 +1,3 @@
-using SkiaSharp;
-
 namespace DeskPet;
 
 public enum TextAlign { left, center, right }

@@ -17,7 +17,7 @@ public sealed partial class PetBrain
         { this.kind = kind; this.x = x; this.baseY = baseY; this.h = h; }
     }
 
-    // ============================================================ 屏幕检测框
+    // ============================================================ censor box
 
     public record struct CensorBox(CGRect rect, double alpha, bool did);
 
@@ -26,7 +26,7 @@ public sealed partial class PetBrain
     /// </summary>
     public record struct FallingToy(ToyKind kind, CGPoint bottom, double angle, double alpha, double trail);
 
-    // ============================================================ 点击拍桌凸显
+    // ============================================================ petting hearts
 
     /// 一颗飘上去的 ♥。
     public record struct Heart

@@ -421,7 +421,7 @@ public sealed partial class PetBrain
         if (Math.Abs(dx) < 1.5) return true;
         facingRight = dx > 0;
         // Speed grows with scale up to a factor of 1.3, e.g. scale 1.25 gives factor 1.
-        double mul = Math.Min(1.3, scale / 1.25);
+        double mul = Math.Min(1.3, scale / PetController.baseScale);
         double srcSpeed = run ? 220 + 220 * traits.energy : 35 + 85 * traits.energy;
         // The move never overshoots: it is capped by the remaining distance.
         double maxMove = Math.Min(Math.Abs(dx), srcSpeed * mul * dt);

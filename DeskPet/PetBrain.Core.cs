@@ -284,7 +284,7 @@ public sealed partial class PetBrain
         {
             if (step is Step.jump) { step = null; }       // the hop it was in is already done
             // A soft landing next to the toy nudges it forward in the facing direction.
-            if (toy is Toy t && !t.fading && !t.held && G.abs(t.x - pos.x) < 16 * scale) { t.vx = (facingRight ? 1 : -1) * 95 * scale / 1.25; t.vh = 160; toy = t; }
+            if (toy is Toy t && !t.fading && !t.held && G.abs(t.x - pos.x) < 16 * scale) { t.vx = (facingRight ? 1 : -1) * 95 * scale / PetController.baseScale; t.vh = 160; toy = t; }
             return;
         }
         resetPlan();

@@ -121,7 +121,7 @@ public sealed partial class PetBrain
                                 var dir = facingRight ? 1 : -1;
                                 // With energy 0.5 the multiplier is 1.0, so horizontal speed runs
                                 // from 88 to 184 times scale.
-                                tbat.vx = dir * G.rnd(110, 230) * (0.6 + 0.8 * traits.energy) * scale / 1.25;
+                                tbat.vx = dir * G.rnd(110, 230) * (0.6 + 0.8 * traits.energy) * scale / PetController.baseScale;
                                 tbat.vh = 120;
                                 // Toy is written back after being changed, so that the changes
                                 // persist on the stored toy.
@@ -156,7 +156,7 @@ public sealed partial class PetBrain
                         }
                         // The release happens only on the first frame at or past rollDuration.
                         if (b < rollDuration) break;
-                        if (this.toy is Toy tkl) { tkl.held = false; tkl.vx = (facingRight ? 1 : -1) * 70 * scale / 1.25; tkl.vh = 140; this.toy = tkl; }
+                        if (this.toy is Toy tkl) { tkl.held = false; tkl.vx = (facingRight ? 1 : -1) * 70 * scale / PetController.baseScale; tkl.vh = 140; this.toy = tkl; }
                         pose = CatPose.lie; this.step = null;
                         break;
                     }

@@ -8,7 +8,7 @@ public sealed partial class PetBrain
     private void chaseGoal(CGPoint goal, Step current, double dt)
     {
         if (surface is not Surface cur) return;
-        var sc = scale / 1.25;
+        var sc = scale / PetController.baseScale;
         if (playTarget(goal) is Surface g && !sameSurface(g, cur))
         {
             travel(g, goal.x, current, dt);

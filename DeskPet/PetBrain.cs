@@ -17,7 +17,7 @@ namespace DeskPet {
         string line(string[] cat, string[] dog) => G.pick(isDog ? dog : cat);
 
         /// <summary>Body size from the breed preset and profile.size.</summary>
-        public double scale => profile.breed.shape.scale * profile.size * 1.25;
+        public double scale => profile.breed.shape.scale * profile.size * PetController.baseScale;
 
         public Action onTap;
 
